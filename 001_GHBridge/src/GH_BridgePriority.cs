@@ -1,6 +1,6 @@
 using GH_Bridge.Resources;
 using Grasshopper.Kernel;
-using Grasshopper.Instances;
+using static Grasshopper.Instances;
 
 namespace GH_Bridge;
 

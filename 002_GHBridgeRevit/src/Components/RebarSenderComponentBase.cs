@@ -201,6 +201,9 @@ namespace GH_Bridge.Revit.Components
 
       foreach (var info in items)
       {
+        // An item skipped on input keeps its slot as null.
+        if (info.Label is null) { output.Add(null, info.Path); continue; }
+
         // For example, path {0;1} and index 3 give "{0;1}|3". Reordering branches or items changes
         // keys, so bars are matched to different slots.
         string key = $"{info.Path}|{info.Index}";

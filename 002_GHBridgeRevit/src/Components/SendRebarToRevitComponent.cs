@@ -126,8 +126,9 @@ public class SendRebarToRevitComponent : RebarSenderComponentBase
                     if (branch[i] is not null)
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Warning,
                             $"Item on branch {path} is not a Rebar Bar - skipped.");
-                    // Skipped items add no SendItem, but i still advances. Later bars therefore
-                    // keep their original position in the branch.
+                    // A skipped item is sent without a Label, so its Elements slot holds null;
+                    // later bars keep their original position in the branch.
+                    items.Add(new SendItem { Path = path, Index = i, BranchIndex = b });
                     continue;
                 }
 

@@ -1,3 +1,4 @@
+using GH_Bridge.Classes.Section;
 using Rhino.Geometry;
 
 namespace GH_Bridge.Classes.Rebar
@@ -309,7 +310,7 @@ namespace GH_Bridge.Classes.Rebar
         
         /// <summary>Ray/segment intersection. tRay >= 0: the direction is forward only, so
         /// hits behind the origin are rejected.</summary>
-        private static Boolean TryRaySegmentIntersect(Point2d origin, Vector2d dir, Point2d segA, Point2d segB, out Point2d hit)
+        internal static Boolean TryRaySegmentIntersect(Point2d origin, Vector2d dir, Point2d segA, Point2d segB, out Point2d hit)
         {
             Vector2d segDir = segB - segA;
             Vector2d toSegment = segA - origin;

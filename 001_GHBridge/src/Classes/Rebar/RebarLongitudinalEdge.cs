@@ -9,7 +9,7 @@ namespace GH_Bridge.Classes.Rebar
         /// <summary>Length of the rail edge between two adjacent named points on the same
         /// single rail of <paramref name="section"/> (in model units). Throws
         /// InvalidOperationException if no single rail has the two points as neighbours.</summary>
-        public static Double ResolveLength(Section section, String fromId, String toId, Double offset,
+        public static Double ResolveLength(Section.Section section, String fromId, String toId, Double offset,
             Action<String>? warn)
         {
             // Scale section coordinates to model units so the resolved length stays in the

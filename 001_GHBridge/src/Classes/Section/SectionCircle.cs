@@ -1,5 +1,5 @@
 using Rhino.Geometry;
-using GH_Bridge.Classes.Serialization.ExpressionEvaluator;
+using static GH_Bridge.Classes.Serialization.ExpressionEvaluator;
 
 namespace GH_Bridge.Classes.Section
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Rhino;
 using Rhino.Geometry;
-using GH_Bridge.Classes.Serialization.ExpressionEvaluator;
+using static GH_Bridge.Classes.Serialization.ExpressionEvaluator;
 
 namespace GH_Bridge.Classes.Section
 {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Rhino.Geometry;
-using GH_Bridge.Classes.Serialization.ExpressionEvaluator;
+using static GH_Bridge.Classes.Serialization.ExpressionEvaluator;
 
 namespace GH_Bridge.Classes.Section
 {

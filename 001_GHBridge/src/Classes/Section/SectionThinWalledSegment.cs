@@ -1,4 +1,4 @@
-using GH_Bridge.Classes.Serialization.ExpressionEvaluator;
+using static GH_Bridge.Classes.Serialization.ExpressionEvaluator;
 
 namespace GH_Bridge.Classes.Section
 {

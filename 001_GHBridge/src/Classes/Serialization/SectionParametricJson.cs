@@ -96,14 +96,14 @@ public static class SectionParametricJson
 
 	private static SectionLoop ReadLoop(JsonObject obj)
 	{
-		// Any Type other than "Inner" in any case, including a missing one, reads as External.
+		// Any Type other than "Inner" in any case, including a missing one, reads as Outer.
 		// Circles follow the same rule.
 		var loop = new SectionLoop
 		{
 			Id = GetString(obj, "Id"),
 			Type = String.Equals(GetString(obj, "Type"), "Inner", StringComparison.OrdinalIgnoreCase)
 						? LoopType.Inner
-						: LoopType.External,
+						: LoopType.Outer,
 			MaterialId = GetString(obj, "MaterialId"),
 			ConstructionStage = GetString(obj, "ConstructionStage"),
 		};
@@ -125,7 +125,7 @@ public static class SectionParametricJson
 			Id = GetString(obj, "Id"),
 			Type = String.Equals(GetString(obj, "Type"), "Inner", StringComparison.OrdinalIgnoreCase)
 						? LoopType.Inner
-						: LoopType.External,
+						: LoopType.Outer,
 			MaterialId = GetString(obj, "MaterialId"),
 			ConstructionStage = GetString(obj, "ConstructionStage"),
 			Radius = ReadExpr(GetProp(obj, "Radius")),

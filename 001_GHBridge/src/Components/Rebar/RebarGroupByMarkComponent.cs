@@ -59,7 +59,7 @@ namespace GH_Bridge.Components.Rebar
             while (paramCountInFile > 0 && Params.Output.Count > paramCountInFile)
             {
                 IGH_Param last = Params.Output[Params.Output.Count - 1];
-                Params.UnregisterOutputParameter(last, restoreDefault: false);
+                Params.UnregisterOutputParameter(last, false);
                 // Inserting at the front keeps the removed params in their original order, so
                 // registering them again restores the same output layout.
                 removedParams.Insert(0, last);

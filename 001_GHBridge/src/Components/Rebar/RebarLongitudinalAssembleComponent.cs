@@ -130,13 +130,13 @@ namespace GH_Bridge.Components.Rebar
                     }
                     else
                     {
-                        // Point and edge anchors need the loop that holds their Id(s). FixedPoint
+                        // Vertex and edge anchors need the loop that holds their Id(s). FixedPoint
                         // never reaches here.
                         var loop = FindLoop(section.Value, def.Anchor);
                         if (loop == null)
                         { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Bar \"{def.Id}\": anchor \"{def.Anchor}\" not found on any loop at station {i}."); continue; }
 
-                        var isExterior = loop.Type == SectionLoopType.Exterior;
+                        var isExterior = loop.Type == LoopType.Outer;
                         // Example: CoverExterior 0.05 with Offset 0.02 gives a rail 0.07 off an
                         // exterior loop.
                         var coverAlong = (isExterior ? rawExterior : rawInterior) + def.Offset;
@@ -208,16 +208,16 @@ namespace GH_Bridge.Components.Rebar
 
         /// <summary>
         /// Returns the first loop, in section order, containing PointId, compared
-        /// case-insensitively. Except in Point mode, EdgeToId must be on that same loop too.
+        /// case-insensitively. Except in Vertex mode, EdgeToId must be on that same loop too.
         /// Returns null if no loop qualifies.
         /// </summary>
-        private static SectionLoop FindLoop(Section section, RebarAnchor anchor)
+        private static SectionLoop FindLoop(Classes.Section.Section section, RebarAnchor anchor)
         {
             foreach (var loop in section.Loops)
             {
                 var match = loop.Points.Any(p => string.Equals(p.Id, anchor.PointId, StringComparison.OrdinalIgnoreCase));
                 if (!match) continue;
-                if (anchor.Mode == RebarAnchorMode.Point) return loop;
+                if (anchor.Mode == RebarAnchorMode.Vertex) return loop;
 
                 // Edge anchors: EdgeToId must also belong to this same loop.
                 if (loop.Points.Any(p => string.Equals(p.Id, anchor.EdgeToId, StringComparison.OrdinalIgnoreCase))) return loop;

@@ -56,8 +56,8 @@ namespace GH_Bridge.Components.Rebar
         /// read side.
         /// </summary>
         public override bool Read(GH_IO.Serialization.GH_IReader reader)
-            => PortLayout.Read(this, reader, id: 2, Legacy, base.Read);
-        public override bool Write(GH_IO.Serialization.GH_IWriter writer) => PortLayout.Write(writer, id: 2, base.Write);
+            => PortLayout.Read(this, reader, layout: 2, Legacy, base.Read);
+        public override bool Write(GH_IO.Serialization.GH_IWriter writer) => PortLayout.Write(writer, layout: 2, base.Write);
 
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
         {

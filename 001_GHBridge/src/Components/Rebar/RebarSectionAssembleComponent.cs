@@ -133,11 +133,11 @@ namespace GH_Bridge.Components.Rebar {
 		}
 
 		/// <summary>
-		/// Returns a catalog hook only for Hook-mode tokens whose row exists and has a positive
+		/// Returns a catalog hook only for Catalog-mode tokens whose row exists and has a positive
 		/// extension and angle; otherwise null.
 		/// </summary>
 		private static RebarHook CatalogHook(RebarHookToken token, IReadOnlyDictionary<string, RebarHook> hooksById) {
-			if (token == null || token.Mode != HookMode.Hook) return null;
+			if (token == null || token.Mode != RebarHookMode.Catalog) return null;
 			if (!hooksById.TryGetValue(token.CatalogId, out RebarHook hook)) return null;
 			if (hook.ExtensionDiameters <= 0 || hook.AngleDeg <= 0) return null; // straight catalog rows are not hooks
 			return hook;

@@ -81,7 +81,7 @@ public class RebarSpliceBarsComponent : GH_Component {
 				double len = crv.GetLength();
 				var res = RebarSpliceTokens.Resolve(len, parsed, lap, symmetric);
 				// A bar that doesn't fit the pattern is still split and counted in Spliced.
-				if (res.Unfit) unfit++;
+				if (res.HasError) unfit++;
 				spliced++;
 				foreach (var p in res.Pieces) {
 					Curve seg = Sub(crv, p.S0, p.S1);

@@ -71,7 +71,7 @@ namespace GH_Bridge.Components.Section
                 // branch varies nowhere and ends in the "at least 2 stations" error.
                 for (int i = depth - 1; i >= 0; i--)
                 {
-                    if (branches.Select(e => e.path.get_Dimension(i)).Distinct().Count() > 1)
+                    if (branches.Select(e => e.path[i]).Distinct().Count() > 1)
                     {
                         stationIndex = i;
                         break;
@@ -88,7 +88,7 @@ namespace GH_Bridge.Components.Section
                 pieceGroups = branches
                     .GroupBy(e => string.Join(";", e.path.Indices.Where((_, i) => i != stationIndex)))
                     .Select(g => (group: new GH_Path(g.First().path.Indices.Where((_, i) => i != stationIndex).ToArray()),
-                                  pieces: g.OrderBy(e => e.path.get_Dimension(stationIndex)).ToList()))
+                                  pieces: g.OrderBy(e => e.path[stationIndex]).ToList()))
                     .OrderBy(x => x.group)
                     .ToList();
             }
