@@ -1,6 +1,9 @@
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 
+// Tests share the active Rhino document and the open Revit documents, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace GH_Bridge.Tests;
 
 /// <summary>
