@@ -130,13 +130,14 @@ public class AlignmentTests
     }
 
     [Fact]
-    public void ControlLinesThatAllMissGiveAnError()
+    public void ControlLinesThatMissStandUprightOrOverlapGiveAnError()
     {
         var cl = Wired<StationsFromControlLinesComponent>();
-        Canvas.Set(cl, 1, Ln(150, -5, 150, 5), Ln(10, 1, 20, 1));
+        // Past the end, upright through the axis at x = 50, and lying along it.
+        Canvas.Set(cl, 1, Ln(150, -5, 150, 5), new LineCurve(new Point3d(50, 0, -5), new Point3d(50, 0, 5)), Ln(10, 0, 20, 0));
         canvas.Solve();
 
-        Assert.Equal(2, Canvas.Messages(cl, GH_RuntimeMessageLevel.Warning).Count);
+        Assert.Equal(3, Canvas.Messages(cl, GH_RuntimeMessageLevel.Warning).Count);
         Assert.Equal(new[] { "None of the control lines cross the Axis." }, Canvas.Messages(cl, GH_RuntimeMessageLevel.Error));
         Assert.Empty(Canvas.Out<object>(cl, 0));
     }
