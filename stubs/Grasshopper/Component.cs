@@ -261,40 +261,21 @@ namespace Grasshopper.Kernel
             }
 
             public void HideParameter(int index) => List[index].Hidden = true;
-        }
-
-        public class GH_InputParamManager : GH_ParamManager
-        {
-            internal GH_InputParamManager(GH_Component owner) : base(owner, true) { }
 
             public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access)
                 => Add<Param_Number>(name, nickname, description, access, null);
-            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double @default)
-                => Add<Param_Number>(name, nickname, description, access, @default);
             public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access)
                 => Add<Param_Integer>(name, nickname, description, access, null);
-            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int @default)
-                => Add<Param_Integer>(name, nickname, description, access, @default);
             public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access)
                 => Add<Param_String>(name, nickname, description, access, null);
-            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, string @default)
-                => Add<Param_String>(name, nickname, description, access, @default);
             public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access)
                 => Add<Param_Boolean>(name, nickname, description, access, null);
-            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool @default)
-                => Add<Param_Boolean>(name, nickname, description, access, @default);
             public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access)
                 => Add<Param_Colour>(name, nickname, description, access, null);
-            public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access, System.Drawing.Color @default)
-                => Add<Param_Colour>(name, nickname, description, access, @default);
             public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access)
                 => Add<Param_Point>(name, nickname, description, access, null);
-            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access, Point3d @default)
-                => Add<Param_Point>(name, nickname, description, access, @default);
             public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access)
                 => Add<Param_Plane>(name, nickname, description, access, null);
-            public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access, Plane @default)
-                => Add<Param_Plane>(name, nickname, description, access, @default);
             public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access)
                 => Add<Param_Curve>(name, nickname, description, access, null);
             public int AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access)
@@ -303,34 +284,31 @@ namespace Grasshopper.Kernel
                 => Add<Param_Geometry>(name, nickname, description, access, null);
             public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access)
                 => Add<Param_GenericObject>(name, nickname, description, access, null);
+        }
+
+        public class GH_InputParamManager : GH_ParamManager
+        {
+            internal GH_InputParamManager(GH_Component owner) : base(owner, true) { }
+
+            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double @default)
+                => Add<Param_Number>(name, nickname, description, access, @default);
+            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int @default)
+                => Add<Param_Integer>(name, nickname, description, access, @default);
+            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, string @default)
+                => Add<Param_String>(name, nickname, description, access, @default);
+            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool @default)
+                => Add<Param_Boolean>(name, nickname, description, access, @default);
+            public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access, System.Drawing.Color @default)
+                => Add<Param_Colour>(name, nickname, description, access, @default);
+            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access, Point3d @default)
+                => Add<Param_Point>(name, nickname, description, access, @default);
+            public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access, Plane @default)
+                => Add<Param_Plane>(name, nickname, description, access, @default);
         }
 
         public class GH_OutputParamManager : GH_ParamManager
         {
             internal GH_OutputParamManager(GH_Component owner) : base(owner, false) { }
-
-            public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access)
-                => Add<Param_Number>(name, nickname, description, access, null);
-            public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access)
-                => Add<Param_Integer>(name, nickname, description, access, null);
-            public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access)
-                => Add<Param_String>(name, nickname, description, access, null);
-            public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access)
-                => Add<Param_Boolean>(name, nickname, description, access, null);
-            public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access)
-                => Add<Param_Colour>(name, nickname, description, access, null);
-            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access)
-                => Add<Param_Point>(name, nickname, description, access, null);
-            public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access)
-                => Add<Param_Plane>(name, nickname, description, access, null);
-            public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access)
-                => Add<Param_Curve>(name, nickname, description, access, null);
-            public int AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access)
-                => Add<Param_Brep>(name, nickname, description, access, null);
-            public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access)
-                => Add<Param_Geometry>(name, nickname, description, access, null);
-            public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access)
-                => Add<Param_GenericObject>(name, nickname, description, access, null);
         }
 
         public GH_ComponentParamServer Params { get; }
