@@ -157,7 +157,11 @@ namespace Grasshopper.Kernel
             var branch = Branch(_owner.Params.Input[index]);
             if (branch.Count == 0) return false;
             foreach (var goo in branch)
-                if (GH_Convert.TryCast<T>(goo, out var value)) list.Add(value);
+            {
+                // A null item stays null where T can hold it; an item that doesn't convert is left out.
+                if (goo is null) { if (default(T) is null) list.Add(default!); }
+                else if (GH_Convert.TryCast<T>(goo, out var value)) list.Add(value);
+            }
             return true;
         }
 
