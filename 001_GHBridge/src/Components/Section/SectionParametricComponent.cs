@@ -189,7 +189,7 @@ public class SectionParametricComponent : GH_Component, IGH_VariableParameterCom
             // takes which variables from there.
             if (blocks[bi].Shared.Count > 0)
             {
-                AddRuntimeMessage(GH_RuntimeMessageLevel.Error,
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Remark,
                     $"\"{BaseName(blocks[bi].Sections[0])}\" takes {string.Join(", ", blocks[bi].Shared.OrderBy(n => n, StringComparer.OrdinalIgnoreCase))} from the receiver block.");
             }
         }
