@@ -75,8 +75,8 @@ public class SectionTests
     [Fact]
     public void ReadSectionJsonReadsRelativeAbsoluteAndPastedSectionsAndSeatsAdheredOnesOnTheGAnchors()
     {
-        // A pad 5 wide overhangs the 4 wide bottom face at both anchors.
-        var wide = Pasted("Wide", "\"bw\": 5", """{ "Id": "A1", "Coord": ["-bw/2", 0] }, { "Id": "A2", "Coord": ["bw/2", 0] }, { "Id": "A3", "Coord": [0, 1] }""");
+        // A pad 5 m wide (in mm) overhangs the 4 m wide bottom face at both anchors.
+        var wide = Pasted("Wide", "\"bw\": 5000", """{ "Id": "A1", "Coord": ["-bw/2", 0] }, { "Id": "A2", "Coord": ["bw/2", 0] }, { "Id": "A3", "Coord": [0, 1000] }""", "mm");
         var read = Read("box.json", Data("pad.json"), wide);
         var missing = Read("missing.json");
         var eval = Evaluate(read, 0);
@@ -98,11 +98,11 @@ public class SectionTests
 
         // Each pad copy hangs from its anchor: TOPC on G, corners bw/2 = 0.3 aside and hb = 0.25 down.
         Assert.Equal(new[] { "{0;0}:16", "{0;1}:5", "{0;2}:5", "{0;3}:4", "{0;4}:4" }, Canvas.Shape(eval, 1));
-        var points = eval.Params.Output[1].VolatileData;
-        var g1 = points.GetGooBranch(new Grasshopper.Kernel.Data.GH_Path(0, 1)).Select(g => (Point3d)g.ScriptVariable()).ToList();
-        var g2 = points.GetGooBranch(new Grasshopper.Kernel.Data.GH_Path(0, 2)).Select(g => (Point3d)g.ScriptVariable()).ToList();
+        List<Point3d> At(int k) => eval.Params.Output[1].VolatileData.GetGooBranch(new Grasshopper.Kernel.Data.GH_Path(0, k)).Select(g => (Point3d)g.ScriptVariable()).ToList();
+        var (g1, g2, wideAtG1) = (At(1), At(2), At(3));
         Has(g1, -1, -2, 0); Has(g1, -1.3, -2, 0); Has(g1, -0.7, -2.25, 0);
         Has(g2, 1, -2, 0); Has(g2, 1.3, -2.25, 0);
+        Has(wideAtG1, -3.5, -2, 0); Has(wideAtG1, -1, -3, 0);
 
         // A path that names no file is taken as JSON text and fails to parse.
         Assert.Empty(Canvas.Items(missing.Params.Output[0]));
