@@ -294,7 +294,7 @@ public static partial class RhinoCommonExtensions
                 else if (f.Count == 4) mesh.Faces.AddFace(L(f[0]), L(f[1]), L(f[2]), L(f[3]));
                 else foreach (var t in EarClip(f.Select(i => verts[i]).ToList())) mesh.Faces.AddFace(L(f[t[0]]), L(f[t[1]]), L(f[t[2]]));
             }
-            var brep = Brep.CreateFromMesh(mesh, true);
+            var brep = Brep.CreateFromMesh(mesh, false);
             if (brep is not null) result.Add(brep);
         }
         return result.ToArray();

@@ -387,11 +387,11 @@ public class SectionTests
         // 20 m of (8 - fillet 0.04(1 - pi/4) - chamfer 0.005 - cell 1.8 - duct 0.0225 pi), the arcs as fine polygons.
         Assert.True(solid.IsSolid);
         Assert.Equal(20 * (8 - 0.04 * (1 - Math.PI / 4) - 0.005 - 1.8 - 0.0225 * Math.PI), solid.GetVolume(), 0.02);
-        Near(new BoundingBox(solid.Vertices.Select(v => v.Location)), 0, -2, -2, 20, 2, 0);
+        Near(solid.GetBoundingBox(true), 0, -2, -2, 20, 2, 0);
         var walls = Canvas.Out<Brep>(sweep, 1);
         Assert.Equal(3, walls.Count);
         Assert.All(walls, w => Assert.False(w.IsSolid));
-        Near(new BoundingBox(walls[1].Vertices.Select(v => v.Location)), 0, -1, -1.5, 20, 1, -0.5);
+        Near(walls[1].GetBoundingBox(true), 0, -1, -1.5, 20, 1, -0.5);
         Assert.Equal(8, walls[1].Faces.Count);
 
         Canvas.Set(stations, 1, 10.0);
