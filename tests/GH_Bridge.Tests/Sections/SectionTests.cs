@@ -18,7 +18,7 @@ namespace GH_Bridge.Tests.Sections;
 /// Sections (panel 3) and the model (panel 4) on the section of box.json: a 4 x 2 m box (Z runs
 /// down from TOPC) with a fillet R1 = 0.2 at O3 and a chamfer C1 = 0.1 at O4, a trapezoid cell
 /// (-1..1 at Z 0.5, -0.8..0.8 at Z 1.5), a duct of radius 0.15 at (-1.5, 1), anchors G1 (-1, 2)
-/// and G2 (1, 2); pad.json is a 0.6 wide pad of height hb hung from its TOPC.
+/// and G2 (1, 2), a welded rib; pad.json is a 0.6 wide pad of height hb hung from its TOPC.
 /// World points of a section on the XY plane are (Y, -Z, 0).
 /// </summary>
 [Collection("Rhino")]
@@ -67,7 +67,7 @@ public class SectionTests
     private static void Near(BoundingBox box, double x0, double y0, double z0, double x1, double y1, double z1)
         => Assert.True(box.Min.DistanceTo(new Point3d(x0, y0, z0)) < 1e-9 && box.Max.DistanceTo(new Point3d(x1, y1, z1)) < 1e-9, box.ToString());
 
-    private static List<Section> Sections(GH_Component c, int output = 0) => Canvas.Out<Section>(c, output);
+    private static List<Section> Sections(GH_Component c) => Canvas.Out<Section>(c, 0);
 
     private static string Pasted(string name, string variables, string loop, string unit = "m")
         => $$"""{ "Name": "{{name}}", "Unit": "{{unit}}", "Variables": { {{variables}} }, "Points": [ { "Id": "TOPC", "Coord": [0, 0] } ], "Loops": [ { "Points": [ {{loop}} ] } ] }""";
@@ -97,7 +97,7 @@ public class SectionTests
             + "G2 (edge from Y=-1.5 to Y=3.5 at Z=2 has no receiver face above it).", Assert.Single(Canvas.Messages(read, Level.Warning)));
 
         // Each pad copy hangs from its anchor: TOPC on G, corners bw/2 = 0.3 aside and hb = 0.25 down.
-        Assert.Equal(new[] { "{0;0}:16", "{0;1}:5", "{0;2}:5", "{0;3}:4", "{0;4}:4" }, Canvas.Shape(eval, 1));
+        Assert.Equal(new[] { "{0;0}:18", "{0;1}:5", "{0;2}:5", "{0;3}:4", "{0;4}:4" }, Canvas.Shape(eval, 1));
         List<Point3d> At(int k) => eval.Params.Output[1].VolatileData.GetGooBranch(new Grasshopper.Kernel.Data.GH_Path(0, k)).Select(g => (Point3d)g.ScriptVariable()).ToList();
         var (g1, g2, wideAtG1) = (At(1), At(2), At(3));
         Has(g1, -1, -2, 0); Has(g1, -1.3, -2, 0); Has(g1, -0.7, -2.25, 0);
@@ -159,7 +159,7 @@ public class SectionTests
         var texts = Canvas.Out<string>(write, 0);
         Assert.Equal(3, texts.Count);
         Assert.DoesNotContain('\n', texts[0]);
-        foreach (var part in new[] { "\"Type\":\"CY\"", "\"Type\":\"Polar\"", "\"Type\":\"CZ\"", "\"R\":\"R1\"", "\"F\":\"C1\"", "\"Type\":\"Inner\"", "\"Coord\":[\"-B/2\",0]", "\"Radius\":\"r\"" })
+        foreach (var part in new[] { "\"Type\":\"CY\"", "\"Type\":\"Polar\"", "\"Type\":\"CZ\"", "\"R\":\"R1\"", "\"F\":\"C1\"", "\"Type\":\"Outer\"", "\"Type\":\"Inner\"", "\"Coord\":[\"-B/2\",0]", "\"Radius\":\"r\"", "\"Type\":\"WELD\"", "\"ClampStart\":\"SUPP INNER\"", "\"ClampEnd\":\"OFF\"" })
             Assert.Contains(part, texts[0]);
         Assert.Contains("\"Name\":\"Pad @ G1\"", texts[1]);
 
@@ -288,7 +288,7 @@ public class SectionTests
 
         // Every reference type: Euclidean with 0, 1 and 2 references, Polar, CY and CZ.
         var points = Canvas.Out<Point3d>(eval, 1);
-        Assert.Equal(32, points.Count);
+        Assert.Equal(36, points.Count);
         var expected = new (double Y, double Z)[]
         {
             (0, 0), (0, 2), (0, 1.5), (1, 2), (-2, 0), (2, 2), (-1, 0.5), // TOPC, BOT, M = H-t-0.2, G2, O1, O3, I1
@@ -351,7 +351,7 @@ public class SectionTests
         Assert.Equal(new[] { green, red, orange, orange }, curves.Select(c => c.Color));
         Assert.Equal(Round(OuterLength, CellLength, 1.7, 1.7), curves.Select(c => Math.Round(((Curve)c.Geometry).GetLength(), 6)));
         var dots = display.Calls.Where(c => c.Kind == "Dot").ToList();
-        Assert.Equal(16 + 5 + 5, dots.Count);
+        Assert.Equal(18 + 5 + 5, dots.Count);
         Color Dot(string id, int n = 0) => dots.Where(d => d.Text == id).ElementAt(n).Color;
         Assert.Equal(new[] { purple, green, red, navy, navy, purple, orange }, new[] { Dot("TOPC"), Dot("O3"), Dot("I4"), Dot("G1"), Dot("D"), Dot("TOPC", 1), Dot("A3", 1) });
         Has(new[] { (Point3d)dots.Where(d => d.Text == "A3").ElementAt(1).Geometry }, 1.3, -2.25, 0);
