@@ -72,9 +72,10 @@ namespace GH_Bridge.Components.Rebar
                     continue;
                 }
 
-                bool closed = bar.Geometry.IsClosed;
-                // The default depends on whether the polyline is closed. Per the Bd description, a
-                // 12 bar gives 48 closed and 72 open.
+                // Closed Stirrup's output is open but flagged Stirrup, so it counts as closed too.
+                bool closed = bar.Stirrup || bar.Geometry.IsClosed;
+                // The default depends on whether the bar is a closed stirrup/tie. Per the Bd
+                // description, a 12 bar gives 48 closed and 72 open.
                 double bd = bendDiameter > 0.0
                     ? bendDiameter
                     : RebarBendRules.DefaultBendDiameter(bar.Diameter, closed);

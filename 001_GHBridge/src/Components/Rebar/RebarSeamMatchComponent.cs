@@ -26,6 +26,7 @@ namespace GH_Bridge.Components.Rebar
             pManager.AddBooleanParameter("Right", "Right", "Seam on the right side (false: left side)", GH_ParamAccess.item, true);
             pManager.AddIntegerParameter("Segments", "Nseg", "Advance the seam by this many extra vertices (can be negative)",
                                          GH_ParamAccess.item, 0);
+            pManager[1].Optional = true;
             pManager[2].Optional = true;
             pManager[3].Optional = true;
             pManager[4].Optional = true;
