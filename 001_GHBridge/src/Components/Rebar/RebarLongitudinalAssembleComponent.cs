@@ -164,7 +164,13 @@ namespace GH_Bridge.Components.Rebar
 
                         try
                         {
-                            pos = RebarAnchorResolver.ResolveAnchorPoint(rail, def.Anchor);
+                            var anchor = def.Anchor;
+                            // RbLong/RbLongN measure Value on the package's rail without the cover: carried over as a
+                            // share of that edge, the bars keep their place between From and To on this cover rail.
+                            if (anchor.Mode == RebarAnchorMode.EdgeDistanceExtended)
+                                anchor = new RebarAnchor { Mode = RebarAnchorMode.EdgeFraction, PointId = anchor.PointId, EdgeToId = anchor.EdgeToId,
+                                    Value = anchor.Value / RebarLongitudinalEdge.ResolveLength(section.Value, anchor.PointId, anchor.EdgeToId, def.Offset, null) };
+                            pos = RebarAnchorResolver.ResolveAnchorPoint(rail, anchor);
                         }
                         catch (Exception ex)
                         {

@@ -265,7 +265,8 @@ namespace GH_Bridge.Components.Rebar
                     spans.Add((p.S0, p.S1));
                 return !positionalMisfit;
             }
-            // The pattern is laid out over length + shift; move the pieces back onto [0, length].
+            // The pattern is laid out over length + 2·shift, one shift past each end, so the laps at
+            // both ends move (not only those at the start); move the pieces back onto [0, length].
             double shift = 0.0;
             if (shifted)
                 shift = spec.AlternateShift > 0 ? spec.AlternateShift : 0.5 * (spec.Tokens[0].Item2 - spec.Lap);
@@ -273,9 +274,9 @@ namespace GH_Bridge.Components.Rebar
             List<SplicePiece> pattern;
             bool misfit;
             if (!spec.Symmetric)
-                (pattern, _, misfit) = RebarSpliceTokens.Sequential(length + shift, spec.Tokens, spec.Lap);
+                (pattern, _, misfit) = RebarSpliceTokens.Sequential(length + 2 * shift, spec.Tokens, spec.Lap);
             else
-                (pattern, _, misfit) = RebarSpliceTokens.Symmetric(length + shift, spec.Tokens, spec.Lap);
+                (pattern, _, misfit) = RebarSpliceTokens.Symmetric(length + 2 * shift, spec.Tokens, spec.Lap);
 
             foreach (var p in pattern)
             {
@@ -291,6 +292,12 @@ namespace GH_Bridge.Components.Rebar
                 spans.RemoveAt(0);
                 // The remaining first span is stretched back to start at 0.
                 spans[0] = (0.0, spans[0].s1);
+            }
+            // Likewise a trailing sliver within one lap of the end is merged into the piece before.
+            if (spans.Count > 1 && spans[^1].s0 >= length - spec.Lap - tol)
+            {
+                spans.RemoveAt(spans.Count - 1);
+                spans[^1] = (spans[^1].s0, length);
             }
 
             if (spans.Count == 0)

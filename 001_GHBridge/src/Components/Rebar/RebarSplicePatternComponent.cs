@@ -111,7 +111,8 @@ namespace GH_Bridge.Components.Rebar
                     outLengths.Add(p.Length);
                 }
 
-                outChecks.Add(check);
+                // The kernels return actual minus covered length; Check reports covered minus actual.
+                outChecks.Add(0.0 - check);
                 outWarnings.Add(moreThanFit);
             }
 
