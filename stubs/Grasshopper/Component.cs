@@ -408,8 +408,10 @@ namespace Grasshopper.Kernel
         public override bool Read(GH_IReader reader)
         {
             base.Read(reader);
-            if (this is IGH_VariableParameterComponent variable && reader.FindChunk("ParameterData") is GH_IReader data)
+            if (this is IGH_VariableParameterComponent variable)
             {
+                // A variable component rebuilds its parameters from ParameterData only.
+                if (reader.FindChunk("ParameterData") is not GH_IReader data) return false;
                 Resize(Params.Input, data.GetInt32("InputCount"), GH_ParameterSide.Input, variable);
                 Resize(Params.Output, data.GetInt32("OutputCount"), GH_ParameterSide.Output, variable);
                 for (int i = 0; i < Params.Input.Count; i++) Params.Input[i].Read(data.FindChunk("InputParam", i)!);

@@ -104,7 +104,10 @@ namespace Grasshopper.Kernel
         /// <summary>True until the next solution has recomputed this object.</summary>
         public bool Expired { get; internal set; } = true;
 
-        public void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text) => _messages.Add((level, text));
+        public void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text)
+        {
+            if (!_messages.Contains((level, text))) _messages.Add((level, text));
+        }
         public void ClearRuntimeMessages() => _messages.Clear();
         public IList<string> RuntimeMessages(GH_RuntimeMessageLevel level)
             => _messages.Where(m => m.Level == level).Select(m => m.Text).ToList();
