@@ -211,10 +211,10 @@ namespace Grasshopper.Kernel.Types
             if (type == typeof(int))
                 return data switch
                 {
-                    double d when Math.Abs(d - Math.Round(d)) < 1e-9 => (int)Math.Round(d),
+                    double d => (int)Math.Round(d),
                     bool b => b ? 1 : 0,
                     string s when int.TryParse(s, NumberStyles.Integer, inv, out var i) => i,
-                    string s when double.TryParse(s, NumberStyles.Float, inv, out var d) && Math.Abs(d - Math.Round(d)) < 1e-9 => (int)Math.Round(d),
+                    string s when double.TryParse(s, NumberStyles.Float, inv, out var d) => (int)Math.Round(d),
                     _ => null
                 };
             if (type == typeof(bool))
