@@ -18,6 +18,7 @@ namespace GH_Bridge.Classes.Rebar
         public double AngleDeg { get; set; }
         /// <summary>
         /// The extension length is this times the bar diameter: 6 on a Ø12 bar gives 72.
+        /// Zero or less means the hook adds no point.
         /// </summary>
         public double ExtensionDiameters { get; set; }
 
