@@ -7,29 +7,18 @@ namespace Grasshopper.Kernel
 {
     public interface IGH_Attributes
     {
-        IGH_DocumentObject DocObject { get; }
         RectangleF Bounds { get; set; }
         PointF Pivot { get; set; }
         void ExpireLayout();
-        void PerformLayout();
     }
 
     public class GH_Attributes : IGH_Attributes
     {
-        public GH_Attributes(IGH_DocumentObject owner) => DocObject = owner;
-
-        public IGH_DocumentObject DocObject { get; }
         public RectangleF Bounds { get; set; } = new(0, 0, 50, 20);
         public PointF Pivot { get; set; }
-        public bool LayoutExpired { get; private set; } = true;
 
-        public virtual void ExpireLayout() => LayoutExpired = true;
-
-        public void PerformLayout()
-        {
-            Layout();
-            LayoutExpired = false;
-        }
+        /// <summary>No canvas lays objects out again here.</summary>
+        public virtual void ExpireLayout() { }
 
         protected virtual void Layout() { }
     }
@@ -43,7 +32,7 @@ namespace Grasshopper.Kernel.Attributes
         private const float Row = 20f;
         protected RectangleF m_innerBounds;
 
-        public GH_ComponentAttributes(GH_Component owner) : base(owner) => Owner = owner;
+        public GH_ComponentAttributes(GH_Component owner) => Owner = owner;
 
         public GH_Component Owner { get; }
 
@@ -67,9 +56,6 @@ namespace Grasshopper.Kernel.Attributes
             }
         }
 
-        /// <summary>Draws the component on one channel of the canvas.</summary>
-        public void RenderToCanvas(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel) => Render(canvas, graphics, channel);
-
         protected virtual void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
         {
             if (channel == GH_CanvasChannel.Objects)
@@ -80,7 +66,7 @@ namespace Grasshopper.Kernel.Attributes
 
 namespace Grasshopper.GUI.Canvas
 {
-    public enum GH_CanvasChannel { First, Groups, Wires, Objects, Overlay, Last }
+    public enum GH_CanvasChannel { Wires, Objects }
 
     /// <summary>The drawing surface of the definition.</summary>
     public class GH_Canvas

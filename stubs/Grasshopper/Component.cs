@@ -34,7 +34,6 @@ namespace Grasshopper.Kernel
         }
 
         /// <summary>Removes an input; isolate also removes its wires.</summary>
-        public bool UnregisterInputParameter(IGH_Param param) => UnregisterInputParameter(param, true);
         public bool UnregisterInputParameter(IGH_Param param, bool isolate)
         {
             if (isolate) param.RemoveAllSources();
@@ -51,9 +50,6 @@ namespace Grasshopper.Kernel
 
         public int IndexOfInputParam(string name)
             => Input.FindIndex(p => string.Equals(p.Name, name, StringComparison.Ordinal));
-
-        public int IndexOfOutputParam(string name)
-            => Output.FindIndex(p => string.Equals(p.Name, name, StringComparison.Ordinal));
 
         /// <summary>Raised by the component after it changed its parameter lists.</summary>
         public event EventHandler? ParametersChanged;
@@ -75,20 +71,6 @@ namespace Grasshopper.Kernel
             return true;
         }
 
-        /// <summary>What the canvas does when the user removes a parameter from a variable component.</summary>
-        public bool RemoveParameter(GH_ParameterSide side, int index)
-        {
-            if (Owner is not IGH_VariableParameterComponent variable || !variable.CanRemoveParameter(side, index)) return false;
-            var list = side == GH_ParameterSide.Input ? Input : Output;
-            var param = list[index];
-            if (!variable.DestroyParameter(side, index)) return false;
-            if (side == GH_ParameterSide.Input) UnregisterInputParameter(param); else UnregisterOutputParameter(param);
-            variable.VariableParameterMaintenance();
-            OnParametersChanged();
-            Owner.ExpireSolution(false);
-            return true;
-        }
-
         private void Adopt(IGH_Param param)
         {
             if (param is IGH_OwnedParam owned) owned.Owner = Owner;
@@ -104,9 +86,7 @@ namespace Grasshopper.Kernel
         bool GetDataList<T>(string name, List<T> list);
         bool GetDataTree<T>(int index, out GH_Structure<T> tree) where T : IGH_Goo;
         bool SetData(int index, object? data);
-        bool SetData(string name, object? data);
         bool SetDataList(int index, System.Collections.IEnumerable? data);
-        bool SetDataList(string name, System.Collections.IEnumerable? data);
         bool SetDataTree(int index, IGH_DataTree tree);
         bool SetDataTree(int index, IGH_Structure tree);
     }
@@ -136,7 +116,6 @@ namespace Grasshopper.Kernel
         }
 
         private int In(string name) => _owner.Params.Input.FindIndex(p => p.Name == name || p.NickName == name);
-        private int Out(string name) => _owner.Params.Output.FindIndex(p => p.Name == name || p.NickName == name);
 
         public bool GetData<T>(int index, ref T destination)
         {
@@ -188,8 +167,6 @@ namespace Grasshopper.Kernel
             return true;
         }
 
-        public bool SetData(string name, object? data) => SetData(Out(name), data);
-
         public bool SetDataList(int index, System.Collections.IEnumerable? data)
         {
             if (index < 0 || index >= _owner.Params.Output.Count) return false;
@@ -200,8 +177,6 @@ namespace Grasshopper.Kernel
                 foreach (var item in data) param.AddVolatileData(path, item);
             return true;
         }
-
-        public bool SetDataList(string name, System.Collections.IEnumerable? data) => SetDataList(Out(name), data);
 
         public bool SetDataTree(int index, IGH_DataTree tree)
         {
@@ -241,7 +216,6 @@ namespace Grasshopper.Kernel
             private List<IGH_Param> List => _input ? _owner.Params.Input : _owner.Params.Output;
 
             public IGH_Param this[int index] => List[index];
-            public int ParamCount => List.Count;
 
             public int AddParameter(IGH_Param param)
             {
@@ -304,8 +278,6 @@ namespace Grasshopper.Kernel
                 => Add<Param_Boolean>(name, nickname, description, access, @default);
             public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access, System.Drawing.Color @default)
                 => Add<Param_Colour>(name, nickname, description, access, @default);
-            public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access, Point3d @default)
-                => Add<Param_Point>(name, nickname, description, access, @default);
             public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access, Plane @default)
                 => Add<Param_Plane>(name, nickname, description, access, @default);
         }
@@ -316,9 +288,6 @@ namespace Grasshopper.Kernel
         }
 
         public GH_ComponentParamServer Params { get; }
-        public string Message { get; set; } = "";
-        public bool Hidden { get; set; }
-        public bool IsPreviewCapable => true;
         public virtual Rhino.Geometry.BoundingBox ClippingBox => Rhino.Geometry.BoundingBox.Empty;
 
         protected abstract void RegisterInputParams(GH_InputParamManager pManager);
@@ -327,7 +296,6 @@ namespace Grasshopper.Kernel
         protected virtual void BeforeSolveInstance() { }
         protected virtual void AfterSolveInstance() { }
         public virtual void DrawViewportWires(IGH_PreviewArgs args) { }
-        public virtual void DrawViewportMeshes(IGH_PreviewArgs args) { }
 
         public override void CreateAttributes() => m_attributes = new Attributes.GH_ComponentAttributes(this);
 

@@ -7,7 +7,6 @@ namespace Grasshopper.Kernel.Data
     public class GH_Path : IComparable<GH_Path>
     {
         public GH_Path(params int[] indices) => Indices = indices.Length == 0 ? new[] { 0 } : (int[])indices.Clone();
-        public GH_Path(GH_Path other) : this(other.Indices) { }
 
         public int[] Indices { get; }
         public int Length => Indices.Length;
@@ -46,7 +45,6 @@ namespace Grasshopper.Kernel.Data
         public IList<List<T>> Branches => _branches.Values.ToList();
         public int PathCount => _branches.Count;
         public int DataCount => _branches.Values.Sum(b => b.Count);
-        public bool IsEmpty => DataCount == 0;
 
         public List<T> EnsurePath(GH_Path path)
         {
@@ -80,20 +78,14 @@ namespace Grasshopper
     {
         private readonly SortedDictionary<GH_Path, List<T>> _branches = new();
 
-        public IList<GH_Path> Paths => _branches.Keys.ToList();
-        public int BranchCount => _branches.Count;
-        public int DataCount => _branches.Values.Sum(b => b.Count);
-
         public List<T> EnsurePath(GH_Path path)
         {
             if (!_branches.TryGetValue(path, out var branch)) _branches[path] = branch = new List<T>();
             return branch;
         }
 
-        public List<T> Branch(GH_Path path) => EnsurePath(path);
         public void Add(T item, GH_Path path) => EnsurePath(path).Add(item);
         public void AddRange(IEnumerable<T> items, GH_Path path) => EnsurePath(path).AddRange(items);
-        public IEnumerable<T> AllData() => _branches.Values.SelectMany(b => b);
         public IEnumerable<(GH_Path Path, System.Collections.IList Items)> EnumerateBranches()
             => _branches.Select(kv => (kv.Key, (System.Collections.IList)kv.Value));
     }

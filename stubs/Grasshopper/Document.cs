@@ -13,7 +13,6 @@ namespace Grasshopper.Kernel
         private bool _solving;
 
         public IList<IGH_DocumentObject> Objects => _objects;
-        public int ObjectCount => _objects.Count;
         /// <summary>Where the definition is saved; null while it has never been saved.</summary>
         public string? FilePath { get; set; }
         /// <summary>The stand-in's document is the one loaded on the canvas.</summary>
@@ -54,10 +53,6 @@ namespace Grasshopper.Kernel
             if (update) NewSolution(false);
             return removed.Count;
         }
-
-        public IGH_DocumentObject? FindObject(Guid id, bool topLevelOnly)
-            => _objects.FirstOrDefault(o => o.InstanceGuid == id)
-               ?? (topLevelOnly ? null : _objects.SelectMany(Parameters).FirstOrDefault(p => p.InstanceGuid == id));
 
         internal IGH_Param? FindParameter(Guid id) => _objects.SelectMany(Parameters).FirstOrDefault(p => p.InstanceGuid == id);
 

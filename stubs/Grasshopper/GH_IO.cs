@@ -4,13 +4,10 @@ namespace GH_IO.Serialization;
 
 public interface GH_IReader
 {
-    string Name { get; }
-    int Index { get; }
     bool ItemExists(string name);
     bool ItemExists(string name, int index);
     int GetInt32(string name);
     int GetInt32(string name, int index);
-    double GetDouble(string name);
     double GetDouble(string name, int index);
     bool GetBoolean(string name);
     bool GetBoolean(string name, int index);
@@ -24,11 +21,8 @@ public interface GH_IReader
 
 public interface GH_IWriter
 {
-    string Name { get; }
-    int Index { get; }
     void SetInt32(string name, int value);
     void SetInt32(string name, int index, int value);
-    void SetDouble(string name, double value);
     void SetDouble(string name, int index, double value);
     void SetBoolean(string name, bool value);
     void SetBoolean(string name, int index, bool value);
@@ -36,8 +30,6 @@ public interface GH_IWriter
     void SetString(string name, int index, string value);
     void SetGuid(string name, Guid value);
     void SetGuid(string name, int index, Guid value);
-    bool RemoveItem(string name);
-    bool RemoveItem(string name, int index);
     GH_IWriter CreateChunk(string name);
     GH_IWriter CreateChunk(string name, int index);
 }
@@ -52,8 +44,6 @@ public class GH_Chunk : GH_IReader, GH_IWriter
 
     public string Name { get; }
     public int Index { get; }
-    public IReadOnlyList<GH_Chunk> Chunks => _chunks;
-    public int ItemCount => _items.Count;
 
     private static (string, int) Key(string name, int index) => (name.ToLowerInvariant(), index);
 
@@ -68,7 +58,6 @@ public class GH_Chunk : GH_IReader, GH_IWriter
     public bool ItemExists(string name, int index) => _items.ContainsKey(Key(name, index));
     public int GetInt32(string name) => Get<int>(name, -1);
     public int GetInt32(string name, int index) => Get<int>(name, index);
-    public double GetDouble(string name) => Get<double>(name, -1);
     public double GetDouble(string name, int index) => Get<double>(name, index);
     public bool GetBoolean(string name) => Get<bool>(name, -1);
     public bool GetBoolean(string name, int index) => Get<bool>(name, index);
@@ -79,7 +68,6 @@ public class GH_Chunk : GH_IReader, GH_IWriter
 
     public void SetInt32(string name, int value) => Set(name, -1, value);
     public void SetInt32(string name, int index, int value) => Set(name, index, value);
-    public void SetDouble(string name, double value) => Set(name, -1, value);
     public void SetDouble(string name, int index, double value) => Set(name, index, value);
     public void SetBoolean(string name, bool value) => Set(name, -1, value);
     public void SetBoolean(string name, int index, bool value) => Set(name, index, value);

@@ -8,15 +8,14 @@ namespace Grasshopper.Kernel
     public enum GH_ParamAccess { item, list, tree }
     public enum GH_RuntimeMessageLevel { Blank, Remark, Warning, Error }
     public enum GH_ParameterSide { Input, Output }
-    public enum GH_LoadingInstruction { Proceed, Abort }
-    public enum GH_LibraryLicense { unset, free, opensource, developer, commercial, limited }
-    public enum GH_DocumentContext { Unknown, None, Loaded, Unloaded, Open, Close, Lock, Unlock }
+    public enum GH_LoadingInstruction { Proceed }
+    public enum GH_LibraryLicense { unset, free }
+    public enum GH_DocumentContext { Loaded }
 
     [Flags]
     public enum GH_Exposure
     {
-        hidden = -1, primary = 2, secondary = 4, tertiary = 8, quarternary = 16,
-        quinary = 32, senary = 64, septenary = 128, obscure = 256
+        primary = 2, secondary = 4, tertiary = 8, quarternary = 16
     }
 
     public interface IGH_InstanceDescription
@@ -32,21 +31,11 @@ namespace Grasshopper.Kernel
     public interface IGH_DocumentObject : IGH_InstanceDescription
     {
         Guid ComponentGuid { get; }
-        GH_Exposure Exposure { get; }
         IGH_Attributes Attributes { get; }
-        void CreateAttributes();
-        GH_Document? OnPingDocument();
         void AddedToDocument(GH_Document document);
         void RemovedFromDocument(GH_Document document);
         bool Read(GH_IReader reader);
         bool Write(GH_IWriter writer);
-    }
-
-    public interface IGH_ActiveObject : IGH_DocumentObject
-    {
-        GH_RuntimeMessageLevel RuntimeMessageLevel { get; }
-        IList<string> RuntimeMessages(GH_RuntimeMessageLevel level);
-        void ExpireSolution(bool recompute);
     }
 
     public abstract class GH_InstanceDescription : IGH_InstanceDescription
@@ -67,7 +56,6 @@ namespace Grasshopper.Kernel
         public abstract Guid ComponentGuid { get; }
         public virtual GH_Exposure Exposure => GH_Exposure.primary;
         protected virtual Bitmap? Icon => null;
-        public Bitmap? Icon_24x24 => Icon;
 
         public IGH_Attributes Attributes
         {
@@ -75,7 +63,7 @@ namespace Grasshopper.Kernel
             set => m_attributes = value;
         }
 
-        public virtual void CreateAttributes() => m_attributes = new GH_Attributes(this);
+        public virtual void CreateAttributes() => m_attributes = new GH_Attributes();
         public virtual GH_Document? OnPingDocument() => m_document;
         public virtual void AddedToDocument(GH_Document document) { }
         public virtual void RemovedFromDocument(GH_Document document) { }
@@ -97,7 +85,7 @@ namespace Grasshopper.Kernel
         }
     }
 
-    public abstract class GH_ActiveObject : GH_DocumentObject, IGH_ActiveObject
+    public abstract class GH_ActiveObject : GH_DocumentObject
     {
         private readonly List<(GH_RuntimeMessageLevel Level, string Text)> _messages = new();
 
@@ -143,7 +131,6 @@ namespace Grasshopper.Kernel
         public virtual string AuthorName => "";
         public virtual string AuthorContact => "";
         public virtual GH_LibraryLicense License => GH_LibraryLicense.unset;
-        public virtual string Version => AssemblyVersion;
         public virtual string AssemblyVersion => GetType().Assembly.GetName().Version?.ToString() ?? "";
     }
 
@@ -176,7 +163,6 @@ namespace Grasshopper.Kernel
 
     public interface IGH_PreviewArgs
     {
-        GH_Document? Document { get; }
         Rhino.Display.DisplayPipeline Display { get; }
     }
 
@@ -195,9 +181,7 @@ namespace Grasshopper.Kernel
     public interface IGH_VariableParameterComponent
     {
         bool CanInsertParameter(GH_ParameterSide side, int index);
-        bool CanRemoveParameter(GH_ParameterSide side, int index);
         IGH_Param CreateParameter(GH_ParameterSide side, int index);
-        bool DestroyParameter(GH_ParameterSide side, int index);
         void VariableParameterMaintenance();
     }
 }

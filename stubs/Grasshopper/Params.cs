@@ -9,15 +9,13 @@ using Grasshopper.Kernel.Types;
 
 namespace Grasshopper.Kernel
 {
-    public interface IGH_Param : IGH_ActiveObject
+    public interface IGH_Param : IGH_DocumentObject
     {
         GH_ParamAccess Access { get; set; }
         bool Optional { get; set; }
         bool Hidden { get; set; }
-        Type Type { get; }
         IList<IGH_Param> Sources { get; }
         IList<IGH_Param> Recipients { get; }
-        int SourceCount { get; }
         IGH_Structure VolatileData { get; }
         void AddSource(IGH_Param source);
         void RemoveSource(IGH_Param source);
@@ -43,21 +41,13 @@ namespace Grasshopper.Kernel
 
         protected GH_Param() { }
 
-        protected GH_Param(string name, string nickname, string description, string category, string subcategory, GH_ParamAccess access)
-        {
-            Name = name; NickName = nickname; Description = description;
-            Category = category; SubCategory = subcategory; Access = access;
-        }
-
         public GH_ParamAccess Access { get; set; } = GH_ParamAccess.item;
         public bool Optional { get; set; }
         public bool Hidden { get; set; }
-        public Type Type => typeof(T);
         public IList<IGH_Param> Sources { get { ResolveSources(); return _sources; } }
         public IList<IGH_Param> Recipients => _recipients;
         public int SourceCount => Sources.Count;
         public IGH_Structure VolatileData => m_data;
-        public GH_Structure<T> VolatileDataTree => m_data;
 
         public override GH_Document? OnPingDocument() => Owner?.OnPingDocument() ?? base.OnPingDocument();
 
@@ -169,11 +159,6 @@ namespace Grasshopper.Kernel
         private readonly GH_Structure<T> _persistent = new();
 
         protected GH_PersistentParam() { }
-
-        protected GH_PersistentParam(string name, string nickname, string description, string category, string subcategory, GH_ParamAccess access)
-            : base(name, nickname, description, category, subcategory, access) { }
-
-        public GH_Structure<T> PersistentData => _persistent;
 
         public void SetPersistentData(params object[] values)
         {

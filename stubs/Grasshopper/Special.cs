@@ -5,7 +5,7 @@ using Grasshopper.Kernel.Types;
 
 namespace Grasshopper.Kernel.Special
 {
-    public enum GH_ValueListMode { CheckList, DropDown, Sequence, Cycle }
+    public enum GH_ValueListMode { CheckList, DropDown }
 
     public class GH_ValueListItem
     {
@@ -57,8 +57,6 @@ namespace Grasshopper.Kernel.Special
                 return ListMode == GH_ValueListMode.CheckList ? selected : selected.Take(1).ToList();
             }
         }
-
-        public GH_ValueListItem? FirstSelectedItem => SelectedItems.FirstOrDefault();
 
         public void SelectItem(int index)
         {

@@ -9,11 +9,6 @@ namespace Grasshopper.Kernel.Types
 {
     public interface IGH_Goo
     {
-        bool IsValid { get; }
-        string TypeName { get; }
-        string TypeDescription { get; }
-        IGH_Goo Duplicate();
-        bool CastFrom(object source);
         bool CastTo<Q>(ref Q target);
         object ScriptVariable();
     }
@@ -28,12 +23,6 @@ namespace Grasshopper.Kernel.Types
         public abstract string TypeDescription { get; }
         public abstract IGH_Goo Duplicate();
         public override string ToString() => Value?.ToString() ?? "<null>";
-
-        public virtual bool CastFrom(object source)
-        {
-            if (source is T t) { Value = t; return true; }
-            return false;
-        }
 
         public virtual bool CastTo<Q>(ref Q target)
         {
@@ -94,7 +83,6 @@ namespace Grasshopper.Kernel.Types
 
     public class GH_Vector : GH_SimpleGoo<Vector3d>
     {
-        public GH_Vector() { }
         public GH_Vector(Vector3d value) : base(value) { }
     }
 
@@ -106,7 +94,6 @@ namespace Grasshopper.Kernel.Types
 
     public class GH_Line : GH_SimpleGoo<Line>
     {
-        public GH_Line() { }
         public GH_Line(Line value) : base(value) { }
     }
 
@@ -132,7 +119,6 @@ namespace Grasshopper.Kernel.Types
     /// <summary>Carries any object that has no goo of its own.</summary>
     public class GH_ObjectWrapper : GH_SimpleGoo<object>
     {
-        public GH_ObjectWrapper() { }
         public GH_ObjectWrapper(object value) : base(value) { }
         public override string TypeName => Value?.GetType().Name ?? "null";
     }

@@ -371,34 +371,27 @@ namespace Autodesk.Revit.DB
 
     public class FailureDefinitionId
     {
-        public FailureDefinitionId(Guid guid) => Guid = guid;
-        public Guid Guid { get; }
     }
 
     public static class BuiltInFailures
     {
         public static class GeneralFailures
         {
-            public static FailureDefinitionId DuplicateValue { get; } = new(new Guid("5d0c7e3a-9b1f-4c62-8e4d-2f6a1b3c5d70"));
+            public static FailureDefinitionId DuplicateValue { get; } = new();
         }
     }
 
     /// <summary>A unit; internal lengths are feet.</summary>
     public class ForgeTypeId
     {
-        internal ForgeTypeId(string typeId, double perFoot)
-        {
-            TypeId = typeId;
-            PerFoot = perFoot;
-        }
+        internal ForgeTypeId(double perFoot) => PerFoot = perFoot;
 
-        public string TypeId { get; }
         internal double PerFoot { get; }
     }
 
     public static class UnitTypeId
     {
-        public static ForgeTypeId Millimeters { get; } = new("millimeters", 304.8);
+        public static ForgeTypeId Millimeters { get; } = new(304.8);
     }
 
     public static class UnitUtils
@@ -406,5 +399,5 @@ namespace Autodesk.Revit.DB
         public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value * unitTypeId.PerFoot;
     }
 
-    public enum MultiplanarOption { IncludeOnlyPlanarCurves, IncludeAllMultiplanarCurves }
+    public enum MultiplanarOption { IncludeAllMultiplanarCurves }
 }

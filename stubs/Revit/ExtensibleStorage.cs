@@ -3,7 +3,7 @@
 // elements carrying an entity of a schema.
 namespace Autodesk.Revit.DB.ExtensibleStorage
 {
-    public enum AccessLevel { Public, Vendor }
+    public enum AccessLevel { Public }
 
     public class Schema
     {

@@ -3,9 +3,9 @@
 namespace Autodesk.Revit.UI
 {
     [Flags]
-    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4 }
+    public enum TaskDialogCommonButtons { Ok = 1, Yes = 2, No = 4 }
 
-    public enum TaskDialogResult { None, Ok, Yes, No }
+    public enum TaskDialogResult { Ok, Yes, No }
 
     public class TaskDialog
     {

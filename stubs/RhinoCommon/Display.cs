@@ -5,7 +5,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Display;
 
-public enum PointStyle { Simple, ControlPoint, ActivePoint, X, RoundSimple, RoundControlPoint, RoundActivePoint }
+public enum PointStyle { RoundSimple }
 
 /// <summary>One recorded draw call.</summary>
 public record DrawCall(string Kind, object Geometry, Color Color, string? Text = null, int Size = 0);

@@ -11,7 +11,6 @@ namespace Rhino.Geometry.Intersect
         private readonly List<IntersectionEvent> _events;
         internal CurveIntersections(List<IntersectionEvent> events) => _events = events;
         public int Count => _events.Count;
-        public IntersectionEvent this[int index] => _events[index];
         public IEnumerator<IntersectionEvent> GetEnumerator() => _events.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -13,7 +13,6 @@ namespace Rhino
 
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
-        public double ModelAngleToleranceRadians { get; set; } = RhinoMath.ToRadians(1.0);
         /// <summary>Full path of the saved .3dm file, or null for an unsaved document.</summary>
         public string? Path { get; set; }
 
@@ -156,8 +155,6 @@ namespace Rhino.DocObjects.Tables
             _names.Add(groupName);
             return _names.Count - 1;
         }
-
-        public string? GroupName(int groupIndex) => groupIndex >= 0 && groupIndex < _names.Count ? _names[groupIndex] : null;
 
         /// <summary>Puts every listed object into the group; false when the group or an object is missing.</summary>
         public bool AddToGroup(int groupIndex, IEnumerable<Guid> objectIds)

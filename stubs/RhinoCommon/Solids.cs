@@ -26,8 +26,8 @@ public class AreaMassProperties
 
 public class SweepOneRail
 {
-    public double AngleToleranceRadians { get; set; } = Rhino.RhinoDoc.ActiveDoc?.ModelAngleToleranceRadians ?? RhinoMath.ToRadians(1.0);
-    public double SweepTolerance { get; set; } = Rhino.RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001;
+    public double AngleToleranceRadians { get; set; }
+    public double SweepTolerance { get; set; }
     public bool ClosedSweep { get; set; }
 
     public Brep[]? PerformSweep(Curve rail, IEnumerable<Curve> crossSections) =>
