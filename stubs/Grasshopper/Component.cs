@@ -71,6 +71,19 @@ namespace Grasshopper.Kernel
             return true;
         }
 
+        /// <summary>What the canvas does when the user removes a parameter from a variable component.</summary>
+        public bool RemoveParameter(GH_ParameterSide side, int index)
+        {
+            if (Owner is not IGH_VariableParameterComponent variable || !variable.CanRemoveParameter(side, index)) return false;
+            var param = (side == GH_ParameterSide.Input ? Input : Output)[index];
+            if (!variable.DestroyParameter(side, index)) return false;
+            if (side == GH_ParameterSide.Input) UnregisterInputParameter(param, true); else UnregisterOutputParameter(param);
+            variable.VariableParameterMaintenance();
+            OnParametersChanged();
+            Owner.ExpireSolution(false);
+            return true;
+        }
+
         private void Adopt(IGH_Param param)
         {
             if (param is IGH_OwnedParam owned) owned.Owner = Owner;

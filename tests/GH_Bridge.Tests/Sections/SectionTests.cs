@@ -104,6 +104,13 @@ public class SectionTests
         Has(g2, 1, -2, 0); Has(g2, 1.3, -2.25, 0);
         Has(wideAtG1, -3.5, -2, 0); Has(wideAtG1, -1, -3, 0);
 
+        // Taking Adh1 off renumbers the rest; the receiver input stays.
+        Assert.False(read.Params.RemoveParameter(GH_ParameterSide.Input, 0));
+        Assert.True(read.Params.RemoveParameter(GH_ParameterSide.Input, 1));
+        canvas.Solve();
+        Assert.Equal(new[] { "Path", "Adh1" }, read.Params.Input.Select(p => p.NickName));
+        Assert.Equal(new[] { "Box", "Wide @ G1", "Wide @ G2" }, Sections(read).Select(s => s.Name));
+
         // A path that names no file is taken as JSON text and fails to parse.
         Assert.Empty(Canvas.Items(missing.Params.Output[0]));
         Assert.StartsWith("Path: could not parse section JSON:", Assert.Single(Canvas.Messages(missing, Level.Error)));
