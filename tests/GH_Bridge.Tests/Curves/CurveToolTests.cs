@@ -101,6 +101,7 @@ public class CurveToolTests
         var extreme = Comp<DivideCurveByLengthComponent>(line, 3.0, 7); // clamped to 3
         var offsets = Comp<DivideCurveByLengthComponent>(line, 3.0, 0, true, 6.0, true, 6.0);
         var zero = Comp<DivideCurveByLengthComponent>(line, -1.0);
+        var whole = Comp<DivideCurveByLengthComponent>(Ln(0, 0, 1.2, 0), 0.4); // 1.2 / 0.4 is 2.9999999999999996
         canvas.Solve();
 
         Assert.Equal(new[] { "0.5,0", "0,0.5", "3.5,0", "0,3.5", "6.5,0", "9.5,0" }, Xy(Canvas.Out<Point3d>(middle, 0)));
@@ -109,6 +110,7 @@ public class CurveToolTests
         Assert.Equal(new[] { "0,0", "3.5,0", "6.5,0", "10,0" }, Xy(Canvas.Out<Point3d>(extreme, 0)));
         // Offsets that cross leave the midpoint of what is between them.
         Assert.Equal(new[] { "5,0" }, Xy(Canvas.Out<Point3d>(offsets, 0)));
+        Assert.Equal(new[] { "0,0", "0.4,0", "0.8,0", "1.2,0" }, Xy(Canvas.Out<Point3d>(whole, 0)));
         Error(zero, "Distance must be > 0.");
     }
 

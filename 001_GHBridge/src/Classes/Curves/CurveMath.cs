@@ -56,8 +56,9 @@ namespace GH_Bridge.Classes.Curves
                 return UniqueSorted(new List<double> { sStart, sEnd });
             }
 
-            // The count is truncated: length 10 with dist 3 gives nSeg 3.
-            int nSeg = (int)(length / dist);
+            // The count is truncated: length 10 with dist 3 gives nSeg 3. The 1e-9 guard stops an
+            // exact multiple from rounding down: 1.2 with dist 0.4 gives 3, not 2.
+            int nSeg = (int)Math.Floor(length / dist + 1e-9);
             var offsets = new List<double>();
 
             if (mode == 0)
