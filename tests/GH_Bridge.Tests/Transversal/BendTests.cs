@@ -55,12 +55,18 @@ public class BendTests
     public void BendCheckWrapsTheClosingCornerOfAClosedBarAndPassesBarsWithoutBends()
     {
         var canvas = new Canvas();
-        var (sec, _) = Assemble(canvas, Bar("S2", 0.012, "I1", "I1", "Ext:0"), Bar("L1", 0.01, "O1:O2@0.4", "O2", "Ext:0"));
+        var (sec, _) = Assemble(canvas, """{ "Hooks": [ { "Id": "L135", "AngleDeg": 135, "ExtensionDiameters": 8 } ] }""",
+            Bar("S2", 0.012, "I1", "I1", "Ext:0"), Bar("L1", 0.01, "O1:O2@0.4", "O2", "Ext:0"), Bar("S3", 0.012, "O1", "O1", "L135"));
         var check = Check(canvas, sec, 0.9);
+        var byDefault = Check(canvas, sec);
         canvas.Solve();
 
         // r = 0.456 at all four corners: the 0.46 sides (the last one closing at I1) need 0.912.
-        Assert.Equal(new[] { false, true }, Canvas.Out<bool>(check, 0));
+        Assert.Equal(new[] { false, true, false }, Canvas.Out<bool>(check, 0));
+        // S3's two hooks meet at one tip: an open bar with no corner there, whose 135° bends (0.072
+        // each at 4d) fit its 0.096 hook legs.
+        Assert.Equal("0.1179,-0.1179 0.05,-0.05 1.95,-0.05 1.95,-0.95 0.05,-0.95 0.05,-0.05 0.1179,-0.1179", P(Bars(sec)[2].Geometry));
+        Assert.Equal(new[] { true, true, true }, Canvas.Out<bool>(byDefault, 0));
         Assert.Equal("\"S2\": segment [1] needs 0.912 but only has 0.46 (short by 0.452); segment [3] needs 0.912 but only has 0.46 (short by 0.452)",
             Canvas.Out<string>(check, 1)[0]);
     }

@@ -19,7 +19,7 @@ public class StirrupSeamViewerTests
     public void ClosedStirrupOpensAtTheCornerWithOverrunsAndInwardHooksAndPassesOpenBars()
     {
         var canvas = new Canvas();
-        var (sec, _) = Assemble(canvas, Bar("T1", 0.016, "O1", "O2", "H90"), Bar("S2", 0.012, "I1", "I1", "Ext:0"));
+        var (sec, _) = Assemble(canvas, Bar("T1", 0.016, "O1", "O2", "H90"), Bar("S2", 0.012, "I1", "I1", "Ext:0"), Bar("S3", 0.012, "O1", "O1", "H135"));
         var stir = canvas.Add<ClosedStirrupComponent>();
         Canvas.Wire(sec, 1, stir, 0);
         var corner = canvas.Add<ClosedStirrupComponent>();
@@ -38,6 +38,9 @@ public class StirrupSeamViewerTests
         Assert.True(bars[1].Stirrup);
         Assert.Same(bars[1].StartHook, bars[1].EndHook);
         Assert.Equal(("RbStir135", 135.0, 200 / 12.0), (bars[1].StartHook!.Id, bars[1].StartHook!.AngleDeg, bars[1].StartHook!.ExtensionDiameters));
+        // S3's two 135° hooks meet at one tip: open, with its own hooks, so it passes through.
+        Assert.Equal("0.1009,-0.1009 0.05,-0.05 1.95,-0.05 1.95,-0.95 0.05,-0.95 0.05,-0.05 0.1009,-0.1009", P(bars[2].Geometry));
+        Assert.Equal(("H135", "H135"), (bars[2].StartHook!.Id, bars[2].EndHook!.Id));
         // Corner 5 wraps to 1 (I2); 36 mm hooks square to their legs.
         var turned = Canvas.Out<RebarBar>(corner, 0)[1];
         Assert.Equal("1.494,-0.22 1.53,-0.22 1.53,-0.73 0.47,-0.73 0.47,-0.27 1.58,-0.27 1.58,-0.306", P(turned.Geometry));

@@ -21,7 +21,9 @@ namespace GH_Bridge.Classes.Rebar
             if (n < 3) return issues;
 
             double effectiveRadius = (bendDiameter / 2.0) + (barDiameter / 2.0);
-            bool closed = pts[0].DistanceTo(pts[n - 1]) < 1e-9;
+            // Two ends that leave the same corner (a stirrup hooked at both ends, whose hook tips
+            // meet) make an open bar, not a loop.
+            bool closed = pts[0].DistanceTo(pts[n - 1]) < 1e-9 && pts[1].DistanceTo(pts[n - 2]) >= 1e-9;
             var tanLen = new double[n];
             // On an open polyline tanLen[0] and tanLen[n-1] stay 0, since bar ends carry no bend.
             for (int i = 1; i < n - 1; i++) tanLen[i] = TangentLengthAt(pts[i - 1], pts[i], pts[i + 1], effectiveRadius);

@@ -53,8 +53,9 @@ namespace GH_Bridge.Components.Rebar
             // corners.
             if (pts.Count > 1 && pts[0].DistanceTo(pts[pts.Count - 1]) < 2.3283064365386963e-10) pts.RemoveAt(pts.Count - 1);
 
-            // open bars pass through untouched
-            if (!bar.Geometry.IsClosed || pts.Count < 3)
+            // open bars pass through untouched, and so do bars whose two ends leave the same
+            // corner (hooked at both ends, their hook tips meeting)
+            if (!bar.Geometry.IsClosed || pts.Count < 3 || pts[1].DistanceTo(pts[pts.Count - 1]) < 2.3283064365386963e-10)
             {
                 DA.SetData(0, bar);
                 DA.SetData(1, new PolylineCurve(bar.Geometry));
