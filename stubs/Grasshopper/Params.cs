@@ -195,6 +195,7 @@ namespace Grasshopper.Kernel
                     case bool b: chunk.SetBoolean("Boolean", i, b); break;
                     case Color c: chunk.SetInt32("Colour", i, c.ToArgb()); break;
                     case string s: chunk.SetString("Text", i, s); break;
+                    case Rhino.Geometry.GeometryBase g: chunk.SetString("Geometry", i, g.ToJSON(null)); break;
                     case IFormattable f: chunk.SetString("Text", i, f.ToString(null, CultureInfo.InvariantCulture)); break;
                 }
             }
@@ -214,6 +215,7 @@ namespace Grasshopper.Kernel
                 else if (chunk.ItemExists("Boolean", i)) values.Add(chunk.GetBoolean("Boolean", i));
                 else if (chunk.ItemExists("Colour", i)) values.Add(Color.FromArgb(chunk.GetInt32("Colour", i)));
                 else if (chunk.ItemExists("Text", i)) values.Add(chunk.GetString("Text", i));
+                else if (chunk.ItemExists("Geometry", i)) values.Add(Rhino.Runtime.CommonObject.FromJSON(chunk.GetString("Geometry", i)));
             }
             if (values.Count > 0) SetPersistentData(values.ToArray());
             return true;

@@ -187,16 +187,20 @@ public class UtilityTests
         Assert.Equal(new[] { "Old" }, Canvas.Items(legacy.Params.Input[1]));
         Assert.Equal(new[] { Color.Red.ToArgb(), Color.Blue.ToArgb() }, new[] { 2, 3 }.Select(i => ((Color)Canvas.Items(legacy.Params.Input[i]).Single()!).ToArgb()));
         Assert.Equal(2, Canvas.Out<Guid>(legacy, 0).Count);
-        Assert.Equal(new[] { "Old", "Old" }, doc.Objects.Select(o => doc.Layers[o.Attributes.LayerIndex].Name));
-        Assert.Equal(new object?[] { true }, Canvas.Items(current.Params.Input[4]));
-        Assert.Equal(new object?[] { false }, Canvas.Items(current.Params.Input[5]));
-        Assert.Empty(Canvas.Out<Guid>(current, 0));
+        Assert.Equal(new object?[] { false }, Canvas.Items(current.Params.Input[4]));
+        Assert.Equal(new object?[] { true }, Canvas.Items(current.Params.Input[5]));
+        // The current file's typed-in line and point come back; its unset colours stay unset: the
+        // new layer keeps its own colour and its objects take it.
+        Assert.Equal(new[] { "Old", "Old" }, doc.Objects.Take(2).Select(o => doc.Layers[o.Attributes.LayerIndex].Name));
+        Assert.Equal(2, Canvas.Out<Guid>(current, 0).Count);
+        Assert.Equal(new Layer().Color.ToArgb(), doc.Layers[doc.Layers.FindByFullPath("Now", -1)].Color.ToArgb());
+        Assert.All(Canvas.Out<Guid>(current, 0), id => Assert.Equal(ObjectColorSource.ColorFromLayer, doc.Objects.FindId(id)!.Attributes.ColorSource));
         Assert.Equal(new[] { "Geometry", "Layer", "Layer Color", "Object Color", "Group", "Bake" }, legacy.Params.Input.Select(p => p.Name));
 
         GH_Chunk WithMarker()
         {
             var c = new GH_Chunk();
-            Bake("Now", Color.Red, Color.Blue, true, false).Write(c);
+            Bake("Now", Color.Empty, Color.Empty, false, true).Write(c);
             return c;
         }
     }

@@ -104,8 +104,9 @@ public class BakeGeometryComponent : GH_Component
             int layerIndex = EnsureLayer(doc, layerName, layerColor);
 
             var attributes = new ObjectAttributes { LayerIndex = layerIndex };
-            // Color.Empty is the "unset" default; objects then take their color from the layer.
-            if (objectColor != System.Drawing.Color.Empty)
+            // Color.Empty is the "unset" default; objects then take their color from the layer. A
+            // reopened file gives it back as transparent black, so any color with alpha 0 is unset.
+            if (objectColor.A != 0)
             {
                 attributes.ColorSource = ObjectColorSource.ColorFromObject;
                 attributes.ObjectColor = objectColor;
@@ -160,7 +161,7 @@ public class BakeGeometryComponent : GH_Component
         int existing = doc.Layers.FindByFullPath(fullPath, -1);
         if (existing >= 0)
         {
-            if (layerColor != System.Drawing.Color.Empty)
+            if (layerColor.A != 0)
             {
                 var layer = doc.Layers[existing];
                 if (layer.Color != layerColor)
@@ -189,7 +190,7 @@ public class BakeGeometryComponent : GH_Component
                     Name = segment,
                     ParentLayerId = parentIndex >= 0 ? doc.Layers[parentIndex].Id : Guid.Empty,
                 };
-                if (built == fullPath && layerColor != System.Drawing.Color.Empty)
+                if (built == fullPath && layerColor.A != 0)
                     child.Color = layerColor;
                 found = doc.Layers.Add(child);
             }
