@@ -294,6 +294,14 @@ namespace GH_Bridge.Revit
                         n = c.Normalize();
                 }
             }
+            // A straight body whose hook legs run along it (180° hooks) lies in any plane through
+            // it: a perpendicular will do, taken from Z unless the bar is vertical.
+            if (n == null)
+            {
+                var c = bodyDir.CrossProduct(new XYZ(0, 0, 1));
+                if (c.GetLength() <= 1e-6) c = bodyDir.CrossProduct(new XYZ(1, 0, 0));
+                if (c.GetLength() > 1e-6) n = c.Normalize();
+            }
             if (n == null)
             {
                 error = "could not find the plane of the hooks";

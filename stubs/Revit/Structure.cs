@@ -141,28 +141,31 @@ namespace Autodesk.Revit.DB.Structure
         public IList<Curve> GetCenterlineCurves(bool adjustForSelfIntersection, bool suppressHooks, bool suppressBendRadius,
                                                 MultiplanarOption multiplanarOption, int barPositionIndex)
         {
-            var result = new List<Curve>();
-            if (!suppressHooks) result.AddRange(HookCurves(0, suppressBendRadius));
-            result.AddRange(_curves);
-            if (!suppressHooks) result.AddRange(HookCurves(1, suppressBendRadius));
-            return result;
+            var body = _curves.ToList();
+            if (suppressHooks) return body;
+            var start = HookCurves(0, body, suppressBendRadius);
+            var end = HookCurves(1, body, suppressBendRadius);
+            return start.Concat(body).Concat(end).ToList();
         }
 
         /// <summary>
-        /// A hook leaves the bar end along the bar's direction, bends by its angle about the normal
-        /// (Left: counter-clockwise seen from the normal, Right: clockwise) with the bar type's hook
-        /// bend radius, and runs on straight for multiplier × bar diameter. Curves run from the start
-        /// of the bar towards its end.
+        /// A hooked end's curve reaches the outer face of the hook's bend (out to out), so the hook
+        /// leaves the bar R + d/2 back from that end, where the body line is trimmed: it bends by its
+        /// angle about the normal (Left: counter-clockwise seen from the normal, Right: clockwise) with
+        /// the bar type's hook bend radius R, and runs on straight for multiplier × bar diameter d.
+        /// Curves run from the start of the bar towards its end.
         /// </summary>
-        private IEnumerable<Curve> HookCurves(int end, bool suppressBendRadius)
+        private IEnumerable<Curve> HookCurves(int end, List<Curve> body, bool suppressBendRadius)
         {
             var hook = _hooks[end];
             if (hook is null || Normal is null) return Array.Empty<Curve>();
             double d = BarType.BarModelDiameter;
             double r = 0.5 * (d + (Style == RebarStyle.StirrupTie ? BarType.StirrupTieBendDiameter : BarType.StandardHookBendDiameter));
             double angle = (_orientations[end] == RebarHookOrientation.Left ? 1 : -1) * hook.HookAngle;
-            var barEnd = end == 0 ? _curves[0].GetEndPoint(0) : _curves[^1].GetEndPoint(1);
-            var leaving = end == 0 ? -_curves[0].Tangent(0) : _curves[^1].Tangent(1);
+            var leaving = end == 0 ? -body[0].Tangent(0) : body[^1].Tangent(1);
+            var barEnd = (end == 0 ? body[0].GetEndPoint(0) : body[^1].GetEndPoint(1)) - leaving * (r + 0.5 * d);
+            if (end == 0) body[0] = Line.CreateBound(barEnd, body[0].GetEndPoint(1));
+            else body[^1] = Line.CreateBound(body[^1].GetEndPoint(0), barEnd);
             var side = Normal.CrossProduct(leaving).Normalize() * Math.Sign(angle);
             var curves = new List<Curve>();
             var bendEnd = barEnd;

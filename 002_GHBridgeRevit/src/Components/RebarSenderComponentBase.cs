@@ -230,6 +230,7 @@ namespace GH_Bridge.Revit.Components
 
         Rebar rebar = null;
         string failure = null;
+        string hookFallback = null;
 
         // Polyline bars with hooks try Revit hook types first
         if (info.Curve is null && (info.StartHook is not null || info.EndHook is not null))
@@ -246,9 +247,7 @@ namespace GH_Bridge.Revit.Components
           }
           else
           {
-            fallback++;
-            // Only the first fallback reason is kept for the remark.
-            firstFallbackLabel ??= $"\"{info.Label}\": {hookFailure}";
+            hookFallback = $"\"{info.Label}\": {hookFailure}";
           }
         }
 
@@ -266,6 +265,14 @@ namespace GH_Bridge.Revit.Components
           // A null entry keeps the output branch aligned with the input items.
           output.Add(null, info.Path);
           continue;
+        }
+
+        // A hooked bar counts as sent with its hooks as drawn only once it is created; only the
+        // first fallback reason is kept for the remark.
+        if (hookFallback is not null)
+        {
+          fallback++;
+          firstFallbackLabel ??= hookFallback;
         }
 
         // Owner and Key are what FindOwned and DeleteOwnedPinned read back. A bar without them is

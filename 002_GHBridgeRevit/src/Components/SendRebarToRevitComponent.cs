@@ -122,7 +122,7 @@ public class SendRebarToRevitComponent : RebarSenderComponentBase
                 if (branch[i]?.ScriptVariable() is not RebarBar bar)
                 {
                     // Only non-null items that are not bars produce a warning; null entries are
-                    // dropped silently.
+                    // skipped silently.
                     if (branch[i] is not null)
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Warning,
                             $"Item on branch {path} is not a Rebar Bar - skipped.");

@@ -133,13 +133,17 @@ public sealed class RevitSenderTests : IDisposable
     public void BarsBecomeRebarWithMarksAndRevitHookTypesWhereTheyFit()
     {
         // A closed 300 x 500 stirrup opened by Closed Stirrup (135° hooks), a bar with a 90° catalog
-        // hook and one with a 45° hook (no Revit hook type: sent as drawn), grouped by mark.
+        // hook, one with a 45° hook (no Revit hook type: sent as drawn), a straight one with 180°
+        // hooks drawn along it and one whose 45° hook is too short to bend, grouped by mark.
         var stirrup = canvas.Add(new ClosedStirrupComponent());
         Canvas.Set(stirrup, 0, new RebarBar { Mark = "S1", Diameter = 12, Geometry = Pl(0, 0, 300, 0, 300, 500, 0, 500, 0, 0) });
         var loose = canvas.Add(new Param_GenericObject());
         loose.SetPersistentData(
             new RebarBar { Mark = "L1", Diameter = 16, Geometry = Pl(0, 300, 0, 0, 2000, 0), StartHook = new RebarHook { Id = "H90", AngleDeg = 90, ExtensionDiameters = 12 } },
-            new RebarBar { Mark = "L2", Diameter = 16, Geometry = Pl(0, 0, 2000, 0, 1900, 100), EndHook = new RebarHook { Id = "H45", AngleDeg = 45, ExtensionDiameters = 6 } });
+            new RebarBar { Mark = "L2", Diameter = 16, Geometry = Pl(0, 0, 2000, 0, 1900, 100), EndHook = new RebarHook { Id = "H45", AngleDeg = 45, ExtensionDiameters = 6 } },
+            new RebarBar { Mark = "L3", Diameter = 16, Geometry = Pl(64, 500, 0, 500, 2000, 500, 1936, 500), StartHook = new RebarHook { Id = "H180", AngleDeg = 180, ExtensionDiameters = 4 },
+                           EndHook = new RebarHook { Id = "H180", AngleDeg = 180, ExtensionDiameters = 4 } },
+            new RebarBar { Mark = "L4", Diameter = 16, Geometry = Pl(0, 800, 2000, 800, 1990, 810), EndHook = new RebarHook { Id = "H45", AngleDeg = 45, ExtensionDiameters = 1 } });
         var group = canvas.Add(new RebarGroupByMarkComponent());
         Canvas.Wire(stirrup, 0, group, 0);
         Canvas.Wire(loose, group, 0);
@@ -150,25 +154,28 @@ public sealed class RevitSenderTests : IDisposable
         canvas.Solve();
 
         var sent = Sent(send);
-        Assert.Equal(Bars(), sent);
-        Assert.Equal(new[] { "S1", "L1", "L2" }, sent.Select(b => Mark(b!)));
-        var (s1, l1, l2) = (sent[0]!, sent[1]!, sent[2]!);
+        Assert.Equal(Bars(), sent.Take(4));
+        Assert.Equal(new[] { "S1", "L1", "L2", "L3" }, sent.Take(4).Select(b => Mark(b!)));
+        Assert.Null(sent[4]);
+        var (s1, l1, l2, l3) = (sent[0]!, sent[1]!, sent[2]!, sent[3]!);
         Assert.Equal(RebarStyle.StirrupTie, s1.Style);
-        foreach (var (bar, end, degrees, type) in new[] { (s1, 0, 135, t12), (s1, 1, 135, t12), (l1, 0, 90, t16) })
+        foreach (var (bar, end, degrees, type) in new[] { (s1, 0, 135, t12), (s1, 1, 135, t12), (l1, 0, 90, t16), (l3, 0, 180, t16), (l3, 1, 180, t16) })
         {
             var hook = (RebarHookType)doc.GetElement(bar.GetHookTypeId(end))!;
             Assert.Equal(degrees, RhinoMath.ToDegrees(hook.HookAngle), 6);
             Assert.True(type.GetHookPermission(hook.Id));
         }
         Assert.Equal(ElementId.InvalidElementId, l1.GetHookTypeId(1));
-        // The 90° tail leaves the bar along +Y like the drawn hook leg.
+        // The 90° tail leaves the bar along +Y on the drawn hook leg's line, x = 0.
         var tail = l1.GetCenterlineCurves(false, false, false, MultiplanarOption.IncludeAllMultiplanarCurves, 0)[0];
         Assert.Equal(1, (tail.GetEndPoint(0) - tail.GetEndPoint(1)).Normalize().Y, 6);
+        Assert.All(new[] { 0, 1 }, i => Assert.InRange(tail.GetEndPoint(i).X * Ft, -1, 1));
         Assert.Equal(new[] { ElementId.InvalidElementId, ElementId.InvalidElementId }, new[] { l2.GetHookTypeId(0), l2.GetHookTypeId(1) });
         Assert.Equal(2, Body(l2).Count);
         var remarks = Canvas.Messages(send, GH_RuntimeMessageLevel.Remark);
-        Assert.Contains("2 bar(s) sent with Revit hook types.", remarks);
+        Assert.Contains("3 bar(s) sent with Revit hook types.", remarks);
         Assert.Contains(remarks, r => r.StartsWith("1 hooked bar(s) sent with their hooks as drawn"));
+        Assert.StartsWith("\"L4\" could not be created: segment 2 of 2", Canvas.Messages(send, GH_RuntimeMessageLevel.Warning).Single());
     }
 
     [Fact]
