@@ -17,8 +17,8 @@ namespace Grasshopper.Kernel
         public RectangleF Bounds { get; set; } = new(0, 0, 50, 20);
         public PointF Pivot { get; set; }
 
-        /// <summary>No canvas lays objects out again here.</summary>
-        public virtual void ExpireLayout() { }
+        /// <summary>The canvas lays the object out again on its next redraw; here that is at once.</summary>
+        public virtual void ExpireLayout() => Layout();
 
         protected virtual void Layout() { }
     }

@@ -200,6 +200,11 @@ public class SectionTests
         Assert.Equal("\"Pad\" takes hb from the receiver block.", Assert.Single(Canvas.Messages(param, Level.Remark)));
         Assert.Empty(Canvas.Messages(param, Level.Error));
         Assert.Equal(Round(OuterLength, CellLength, DuctLength), Lengths(box));
+        // On the canvas each output sits beside its own block of pins, the pad's block a divider
+        // gap below the receiver's.
+        var (pins, outputs) = (param.Params.Input.Select(p => p.Attributes.Bounds).ToList(), param.Params.Output.Select(p => p.Attributes.Bounds).ToList());
+        Assert.Equal((pins[0].Top, pins[7].Bottom, pins[8].Top, pins[8].Bottom), (outputs[0].Top, outputs[0].Bottom, outputs[1].Top, outputs[1].Bottom));
+        Assert.True(pins[8].Top >= pins[7].Bottom + 12);
 
         Canvas.Set(param, "B", 5.0);
         Canvas.Set(param, "hb", 0.4);
