@@ -51,13 +51,8 @@ namespace Grasshopper.Kernel
         public int IndexOfInputParam(string name)
             => Input.FindIndex(p => string.Equals(p.Name, name, StringComparison.Ordinal));
 
-        /// <summary>Raised by the component after it changed its parameter lists.</summary>
-        public event EventHandler? ParametersChanged;
-        public void OnParametersChanged()
-        {
-            Owner.Attributes.ExpireLayout();
-            ParametersChanged?.Invoke(this, EventArgs.Empty);
-        }
+        /// <summary>Called by the component after it changed its parameter lists.</summary>
+        public void OnParametersChanged() => Owner.Attributes.ExpireLayout();
 
         /// <summary>What the canvas does when the user adds a parameter to a variable component.</summary>
         public bool InsertParameter(GH_ParameterSide side, int index)

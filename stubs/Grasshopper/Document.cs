@@ -17,9 +17,7 @@ namespace Grasshopper.Kernel
         public string? FilePath { get; set; }
         /// <summary>The stand-in's document is the one loaded on the canvas.</summary>
         public GH_DocumentContext Context { get; set; } = GH_DocumentContext.Loaded;
-        public bool Enabled { get; set; } = true;
 
-        public event EventHandler<GH_DocObjectEventArgs>? ObjectsAdded;
         public event EventHandler<GH_DocObjectEventArgs>? ObjectsDeleted;
 
         public bool AddObject(IGH_DocumentObject obj, bool update)
@@ -28,7 +26,6 @@ namespace Grasshopper.Kernel
             _objects.Add(obj);
             if (obj is GH_DocumentObject docObject) docObject.m_document = this;
             obj.AddedToDocument(this);
-            ObjectsAdded?.Invoke(this, new GH_DocObjectEventArgs(this, new[] { obj }));
             if (update) NewSolution(false);
             return true;
         }
@@ -46,7 +43,6 @@ namespace Grasshopper.Kernel
                     foreach (var recipient in param.Recipients.ToList()) recipient.RemoveSource(param);
                 }
                 _objects.Remove(obj);
-                obj.RemovedFromDocument(this);
                 if (obj is GH_DocumentObject docObject) docObject.m_document = null;
             }
             if (removed.Count > 0) ObjectsDeleted?.Invoke(this, new GH_DocObjectEventArgs(this, removed));
@@ -77,7 +73,7 @@ namespace Grasshopper.Kernel
         /// <summary>Recomputes every expired object (all of them with expireAllObjects), then runs scheduled callbacks.</summary>
         public void NewSolution(bool expireAllObjects)
         {
-            if (_solving || !Enabled) return;
+            if (_solving) return;
             _solving = true;
             try
             {

@@ -33,7 +33,6 @@ namespace Grasshopper.Kernel
         Guid ComponentGuid { get; }
         IGH_Attributes Attributes { get; }
         void AddedToDocument(GH_Document document);
-        void RemovedFromDocument(GH_Document document);
         bool Read(GH_IReader reader);
         bool Write(GH_IWriter writer);
     }
@@ -66,7 +65,6 @@ namespace Grasshopper.Kernel
         public virtual void CreateAttributes() => m_attributes = new GH_Attributes();
         public virtual GH_Document? OnPingDocument() => m_document;
         public virtual void AddedToDocument(GH_Document document) { }
-        public virtual void RemovedFromDocument(GH_Document document) { }
 
         public virtual bool Write(GH_IWriter writer)
         {
@@ -168,13 +166,8 @@ namespace Grasshopper.Kernel
 
     public class GH_PreviewArgs : IGH_PreviewArgs
     {
-        public GH_PreviewArgs(GH_Document? document, Rhino.Display.DisplayPipeline display)
-        {
-            Document = document;
-            Display = display;
-        }
+        public GH_PreviewArgs(Rhino.Display.DisplayPipeline display) => Display = display;
 
-        public GH_Document? Document { get; }
         public Rhino.Display.DisplayPipeline Display { get; }
     }
 

@@ -1,11 +1,11 @@
 // Stand-in for Grasshopper.Kernel.Special.GH_ValueList: a canvas object offering named values,
-// whose output is the value (expression) of the selected item(s).
+// whose output is the value (expression) of the selected item.
 using System.Globalization;
 using Grasshopper.Kernel.Types;
 
 namespace Grasshopper.Kernel.Special
 {
-    public enum GH_ValueListMode { CheckList, DropDown }
+    public enum GH_ValueListMode { DropDown }
 
     public class GH_ValueListItem
     {
@@ -54,7 +54,7 @@ namespace Grasshopper.Kernel.Special
             {
                 var selected = ListItems.Where(i => i.Selected).ToList();
                 if (selected.Count == 0 && ListItems.Count > 0) selected.Add(ListItems[0]);
-                return ListMode == GH_ValueListMode.CheckList ? selected : selected.Take(1).ToList();
+                return selected.Take(1).ToList();
             }
         }
 

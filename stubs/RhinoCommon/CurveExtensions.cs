@@ -407,15 +407,15 @@ public static partial class RhinoCommonExtensions
     // ---------------------------------------------------------------- extension
 
     /// <summary>
-    /// The curve lengthened at the given end(s) by length: Line adds a tangent line (a line or polyline
-    /// just moves its end point); Arc and Smooth add an arc with the end's curvature (a line where it is straight).
+    /// The curve lengthened at the given end by length with a tangent line (the Line style; a line or
+    /// polyline just moves its end point).
     /// </summary>
     public static Curve? Extend(this Curve curve, CurveEnd side, double length, CurveExtensionStyle style)
     {
         if (curve is null || curve.IsClosed || length < 0 || side == CurveEnd.None) return null;
         if (length == 0) return curve.DuplicateCurve();
-        bool atStart = side is CurveEnd.Start or CurveEnd.Both, atEnd = side is CurveEnd.End or CurveEnd.Both;
-        if (style == CurveExtensionStyle.Line && curve.TryGetPolyline(out Polyline pl) && pl.Count >= 2)
+        bool atStart = side == CurveEnd.Start, atEnd = side == CurveEnd.End;
+        if (curve.TryGetPolyline(out Polyline pl) && pl.Count >= 2)
         {
             if (atStart) { var d = pl[0] - pl[1]; d.Unitize(); pl[0] += d * length; }
             if (atEnd) { var d = pl[^1] - pl[^2]; d.Unitize(); pl[^1] += d * length; }
@@ -424,25 +424,20 @@ public static partial class RhinoCommonExtensions
         var result = new PolyCurve();
         if (atStart)
         {
-            var ext = EndPiece(curve, curve.Domain.T0, -curve.TangentAtStart, length, style);
+            var ext = EndPiece(curve, curve.Domain.T0, -curve.TangentAtStart, length);
             ext.Reverse();
             result.Append(ext);
         }
         result.Append(curve.DuplicateCurve());
-        if (atEnd) result.Append(EndPiece(curve, curve.Domain.T1, curve.TangentAtEnd, length, style));
+        if (atEnd) result.Append(EndPiece(curve, curve.Domain.T1, curve.TangentAtEnd, length));
         return result;
     }
 
     /// <summary>A piece of the given length leaving the curve at t in direction dir.</summary>
-    static Curve EndPiece(Curve c, double t, Vector3d dir, double length, CurveExtensionStyle style)
+    static Curve EndPiece(Curve c, double t, Vector3d dir, double length)
     {
         var p = c.PointAt(t);
-        var k = c.CurvatureAt(t);
-        if (style == CurveExtensionStyle.Line || !k.IsValid || k.Length < 1e-12) return new LineCurve(p, p + dir * length);
-        double r = 1.0 / k.Length;
-        var center = p + k * (r * r);
-        var x = p - center; x.Unitize();
-        return new ArcCurve(new Arc(new Plane(center, x, dir), r, Math.Min(length / r, 2 * Math.PI - 1e-6)));
+        return new LineCurve(p, p + dir * length);
     }
 
     // ---------------------------------------------------------------- offset
@@ -587,9 +582,9 @@ public static partial class RhinoCommonExtensions
             Curve.CreateInterpolatedCurve(points, degree, CurveKnotStyle.Chord);
 
         /// <summary>
-        /// A NURBS curve through the points (global interpolation): parameters from the knot style
-        /// (uniform, chord length or its square root), knots by averaging them, control points from the
-        /// linear system that makes the curve pass through every point.
+        /// A NURBS curve through the points (global interpolation): parameters by chord length (the
+        /// Chord knot style), knots by averaging them, control points from the linear system that
+        /// makes the curve pass through every point.
         /// </summary>
         public static Curve? CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree, CurveKnotStyle knots)
         {
@@ -602,16 +597,7 @@ public static partial class RhinoCommonExtensions
             if (d == 1) return new PolylineCurve(q);
 
             var u = new double[n];
-            for (int i = 1; i < n; i++)
-            {
-                double step = q[i].DistanceTo(q[i - 1]);
-                u[i] = u[i - 1] + knots switch
-                {
-                    CurveKnotStyle.Uniform or CurveKnotStyle.UniformPeriodic => 1.0,
-                    CurveKnotStyle.ChordSquareRoot or CurveKnotStyle.ChordSquareRootPeriodic => Math.Sqrt(step),
-                    _ => step,
-                };
-            }
+            for (int i = 1; i < n; i++) u[i] = u[i - 1] + q[i].DistanceTo(q[i - 1]);
             // full knot vector: d+1 zeros, averaged interior knots, d+1 ends
             var kv = new double[n + d + 1];
             for (int i = 0; i <= d; i++) { kv[i] = u[0]; kv[n + i] = u[n - 1]; }

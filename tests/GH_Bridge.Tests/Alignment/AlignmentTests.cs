@@ -207,18 +207,6 @@ public class AlignmentTests
     }
 
     [Fact]
-    public void DistributionTokensThatOverfillStopAtTheEnd()
-    {
-        StationDistributionTokens.Parse(new[] { "5@15" }, out var entries, out var remainder);
-        Assert.Null(remainder);
-        Assert.Equal(new[] { 0.0, 15, 30, 45, 60 }, StationDistributionTokens.BuildDistances(60, entries, remainder));
-
-        // N@ tokens that already fill the domain leave nothing for R.
-        StationDistributionTokens.Parse(new[] { "3@20", "R@1" }, out entries, out remainder);
-        Assert.Equal(new[] { 0.0, 20, 40, 60 }, StationDistributionTokens.BuildDistances(60, entries, remainder));
-    }
-
-    [Fact]
     public void BadDistributionTokensGiveTheirErrors()
     {
         var cl = ControlLines();

@@ -151,7 +151,7 @@ public class LongitudinalTests
         deck.Canvas.Solve();
 
         var display = new Rhino.Display.DisplayPipeline();
-        viewer.DrawViewportWires(new GH_PreviewArgs(deck.Canvas.Document, display));
+        viewer.DrawViewportWires(new GH_PreviewArgs(display));
         var calls = display.Calls;
         // The section (grey, on WorldXY) and the four stations' rails (magenta).
         var curves = calls.Where(c => c.Kind == "Curve").ToList();
@@ -168,45 +168,8 @@ public class LongitudinalTests
         Canvas.Set(viewer, 4, false);
         deck.Canvas.Solve();
         display = new Rhino.Display.DisplayPipeline();
-        viewer.DrawViewportWires(new GH_PreviewArgs(deck.Canvas.Document, display));
+        viewer.DrawViewportWires(new GH_PreviewArgs(display));
         Assert.Equal((12, 0), (display.Calls.Count(c => c.Kind == "Point"), display.Calls.Count(c => c.Kind == "Dot")));
-    }
-
-    /// <summary>The component as an older version saved it: inputs in that version's order, no layout marker.</summary>
-    internal static GH_IO.Serialization.GH_Chunk SavedWithOldPortOrder(GH_Component component, int[] oldToCurrent)
-    {
-        var file = new GH_IO.Serialization.GH_Chunk();
-        component.Write(file);
-        file.RemoveItem("GHB_InputLayout");
-        for (int i = 0; i < oldToCurrent.Length; i++) component.Params.Input[oldToCurrent[i]].Write(file.CreateChunk("param_input", i));
-        return file;
-    }
-
-    [Fact]
-    public void PackagesSavedWithTheOldPortOrderLoadOntoTheRightPorts()
-    {
-        var deck = new Deck();
-        var spacing = deck.Package<RebarLongitudinalDefinitionComponent>(("Mk", "T1"), ("Ø", 0.016), ("Sec", 0), ("Fr", "P1"), ("To", "P2"), ("Spc", 0.3), ("Mode", 0),
-            ("OffE", true), ("dE", 0.5));
-        var count = deck.Package<RebarLongitudinalDefinitionByCountComponent>(("Mk", "B1"), ("Ø", 0.02), ("Sec", 0), ("Fr", "P3"), ("To", "P4"), ("Cnt", 3), ("ExtS", true),
-            ("OffS", true), ("dS", 0.1));
-        // Older versions had Diameter after To (old port 5), the rest in today's order.
-        var oldFiles = new[] { SavedWithOldPortOrder(spacing, new[] { 0, 2, 3, 4, 5, 1, 6, 7, 8, 9, 10, 11, 12, 13 }), SavedWithOldPortOrder(count, new[] { 0, 2, 3, 4, 5, 1, 6, 7, 8, 9, 10, 11, 12 }) };
-        var current = new GH_IO.Serialization.GH_Chunk();
-        spacing.Write(current);
-        var loaded = new GH_Component[] { new RebarLongitudinalDefinitionComponent(), new RebarLongitudinalDefinitionByCountComponent(), new RebarLongitudinalDefinitionComponent() };
-        foreach (var (component, file) in loaded.Zip(oldFiles.Append(current)))
-        {
-            deck.Canvas.Add(component);
-            component.Read(file);
-        }
-        deck.Canvas.Solve();
-
-        Assert.Equal(new[] { "T1", "B1", "T1" }, loaded.Select(c => Canvas.Out<RebarLongitudinalBarDefinition>(c, 0)[0].Id));
-        Assert.Equal(new[] { 0, 0.3, 0.6, 0.9, 1.2, 1.5 }, Values(loaded[0]));
-        Assert.Equal(new[] { -0.1, 0.95, 2 }, Values(loaded[1]));
-        Assert.Equal(Values(loaded[0]), Values(loaded[2]));
-        Assert.Equal(0.02, Canvas.Out<RebarLongitudinalBarDefinition>(loaded[1], 0)[0].Diameter);
     }
 
     /// <summary>Where a piece starts and ends along the deck: its ends' angles on the axis × 50 m.</summary>

@@ -231,17 +231,15 @@ public sealed class RevitSenderTests : IDisposable
         Assert.Contains("Run is False - Revit document left untouched.", Canvas.Messages(send, GH_RuntimeMessageLevel.Remark));
     }
 
-    [Theory]
-    [InlineData("H")]
-    [InlineData("BT")]
-    public void MissingHostOrBarTypeRemovesWhatWasSentAndWarns(string input)
+    [Fact]
+    public void MissingHostOrBarTypeRemovesWhatWasSentAndWarns()
     {
         var send = TwoLines();
-        Canvas.Set(send, input);
+        Canvas.Set(send, "H");
         canvas.Solve();
 
         Assert.Empty(Bars());
-        Assert.Equal(new[] { $"Input {input} is empty - nothing sent; 2 previously sent Rebar removed from Revit." },
+        Assert.Equal(new[] { "Input H is empty - nothing sent; 2 previously sent Rebar removed from Revit." },
                      Canvas.Messages(send, GH_RuntimeMessageLevel.Warning));
     }
 

@@ -356,7 +356,7 @@ public class SectionTests
         canvas.Solve();
 
         var display = new DisplayPipeline();
-        viewer.DrawViewportWires(new GH_PreviewArgs(canvas.Document, display));
+        viewer.DrawViewportWires(new GH_PreviewArgs(display));
         Color green = Color.FromArgb(139, 216, 22), red = Color.FromArgb(225, 37, 27), orange = Color.FromArgb(240, 140, 0);
         Color purple = Color.FromArgb(128, 0, 128), navy = Color.FromArgb(2, 63, 128);
         var curves = display.Calls.Where(c => c.Kind == "Curve").ToList();
@@ -372,7 +372,7 @@ public class SectionTests
         Canvas.Set(viewer, 2, false);
         canvas.Solve();
         display = new DisplayPipeline();
-        viewer.DrawViewportWires(new GH_PreviewArgs(canvas.Document, display));
+        viewer.DrawViewportWires(new GH_PreviewArgs(display));
         Assert.Equal(4, display.Calls.Count);
     }
 

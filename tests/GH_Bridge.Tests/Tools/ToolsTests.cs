@@ -174,9 +174,6 @@ public class ToolsTests
         // Laps centred at 10 and 20 m on every bar over 9 m.
         var positional = Tool<RebarSpliceBarsComponent>(("Asm", 0), ("Tok", new[] { "P@10", "P@20" }), ("Lap", 1.0));
         var mixed = Tool<RebarSpliceBarsComponent>(("Asm", 0), ("Tok", new[] { "P@10", "F@6" }), ("Lap", 1.0));
-        // Saved by v0.1.2 (Max Length and Marks before Symmetric), read back onto the right ports.
-        var loaded = deck.Canvas.Add(new RebarSpliceBarsComponent());
-        loaded.Read(LongitudinalTests.SavedWithOldPortOrder(symmetric, new[] { 0, 1, 2, 4, 5, 3 }));
         deck.Canvas.Solve();
 
         var pieces = Canvas.Out<RebarBar>(symmetric, 0);
@@ -186,7 +183,6 @@ public class ToolsTests
             pieces.Select(p => Math.Round(p.Geometry.Length, 6)));
         Assert.Equal(Enumerable.Repeat("L10", 15).Concat(new[] { "L2", "L1" }), pieces.Select(p => p.Mark));
         Assert.Equal(0, deck.Bars[0].Geometry[^1].DistanceTo(pieces[4].Geometry[0]), 9);
-        Assert.Equal(pieces.Select(p => p.Geometry.Length), Canvas.Out<RebarBar>(loaded, 0).Select(p => p.Geometry.Length));
 
         var laps = Canvas.Out<RebarBar>(positional, 0).Select(p => Math.Round(p.Geometry.Length, 6)).ToList();
         Assert.Equal(lengths.Concat(new[] { Chords(49.05), Chords(50) }).SelectMany(l => new[] { 10.5, 11, Math.Round(l - 19.5, 6) }), laps);

@@ -111,7 +111,7 @@ public class StirrupSeamViewerTests
         canvas.Solve();
 
         var display = new DisplayPipeline();
-        view.DrawViewportWires(new GH_PreviewArgs(canvas.Document, display));
+        view.DrawViewportWires(new GH_PreviewArgs(display));
         Color grey = Color.FromArgb(170, 170, 170), orange = Color.FromArgb(245, 124, 0), blue = Color.FromArgb(25, 90, 215);
         Assert.Equal(new[] { ("Curve", grey, null, 1), ("Curve", orange, null, 3), ("Dot", orange, "ST Ø0.012", 0), ("Curve", blue, null, 3), ("Dot", blue, "B1 Ø0.025", 0) },
             display.Calls.Select(c => (c.Kind, c.Color, c.Text, c.Size)));
@@ -121,7 +121,7 @@ public class StirrupSeamViewerTests
         Assert.Equal(("0.96,-0.56", "0.5,-0.56"), (P(new[] { (Point3d)display.Calls[2].Geometry }), P(new[] { (Point3d)display.Calls[4].Geometry })));
 
         var bare = new DisplayPipeline();
-        plain.DrawViewportWires(new GH_PreviewArgs(canvas.Document, bare));
+        plain.DrawViewportWires(new GH_PreviewArgs(bare));
         Assert.Equal(new[] { orange, blue }, bare.Calls.Select(c => c.Color));
     }
 }

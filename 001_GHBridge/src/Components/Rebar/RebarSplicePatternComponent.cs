@@ -112,7 +112,7 @@ namespace GH_Bridge.Components.Rebar
                 }
 
                 // The kernels return actual minus covered length; Check reports covered minus actual.
-                outChecks.Add(0.0 - check);
+                outChecks.Add(-check);
                 outWarnings.Add(moreThanFit);
             }
 
