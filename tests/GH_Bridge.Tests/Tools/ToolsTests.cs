@@ -204,6 +204,7 @@ public class ToolsTests
         Assert.Equal(new[] { 6.0, 9, 9, 3, 9, 9, 6, 9, 9, 9 }, Canvas.Out<double>(sequential, 2));
         Assert.Equal(Canvas.Out<double>(sequential, 2), Canvas.Out<Curve>(sequential, 0).Select(c => Math.Round(c.GetLength(), 9)));
         Assert.Equal(new[] { 0.0, 0 }, Canvas.Out<double>(sequential, 3));
+        Assert.False(Canvas.Out<double>(sequential, 3).Any(double.IsNegative));
         Assert.Equal(new[] { false, false }, Canvas.Out<bool>(sequential, 4));
         // Symmetric: 6, 9, 4, 9, 6 - the last piece runs back from the curve's end.
         Assert.Equal(new[] { 6.0, 9, 4, 9, 6 }, Canvas.Out<double>(symmetric, 2));

@@ -112,7 +112,8 @@ namespace GH_Bridge.Components.Rebar
                 }
 
                 // The kernels return actual minus covered length; Check reports covered minus actual.
-                outChecks.Add(-check);
+                // 0.0 - check, not -check, so an exact fit shows 0 and not -0.
+                outChecks.Add(0.0 - check);
                 outWarnings.Add(moreThanFit);
             }
 
