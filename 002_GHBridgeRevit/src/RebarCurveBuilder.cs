@@ -311,9 +311,10 @@ namespace GH_Bridge.Revit
             var curves = new List<Curve>();
             for (int i = 0; i < body.Count - 1; i++)
             {
-                // HookBodyPoint can pull a short body end onto its neighbour, leaving a
-                // zero-length leg.
-                if (body[i].DistanceTo(body[i + 1]) < 1e-6)
+                // HookBodyPoint can pull a short body end onto or past its neighbour, leaving a
+                // zero-length or reversed leg.
+                if (body[i].DistanceTo(body[i + 1]) < 1e-6
+                    || (body[i + 1] - body[i]).DotProduct(all[firstBody + i + 1] - all[firstBody + i]) <= 0)
                 {
                     error = "the body is too short for its hooks";
                     return null;

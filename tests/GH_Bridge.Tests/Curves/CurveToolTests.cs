@@ -61,7 +61,7 @@ public class CurveToolTests
         hook.Append(Ln(0, 0, 10, 0));
         hook.Append(new ArcCurve(new Arc(new Point3d(10, 0, 0), new Point3d(12, 2, 0), new Point3d(10, 4, 0))));
         var disc = Comp<DiscretizeCurveComponent>(new object[] { hook, Ln(0, 0, 7, 0) }, 2.0);
-        var vertex = Comp<DiscretizeCurveComponent>(Poly(0, 0, 10, 0, 10, 10), 1.0, true);
+        var vertex = Comp<DiscretizeCurveComponent>(new object[] { Poly(0, 0, 10, 0, 10, 10), Poly(0, 0, 1, 0, 1, 1, 2, 1) }, 1.0, true);
         var zero = Comp<DiscretizeCurveComponent>(Ln(0, 0, 7, 0), 0.0);
         canvas.Solve();
 
@@ -70,8 +70,8 @@ public class CurveToolTests
         Assert.Equal(new[] { "0,0", "10,0", "11.683,0.919", "11.819,2.832", "10.282,3.98", "10,4", "0,0", "7,0" },
             Xy(Canvas.Out<Point3d>(disc, 0)));
         Assert.Equal(2, Canvas.Out<Curve>(disc, 1).Count);
-        // Vertex mode: 1 m before, at and after the corner, then the end.
-        Assert.Equal(new[] { "0,0", "9,0", "10,0", "10,1", "10,10" }, Xy(Canvas.Out<Point3d>(vertex, 0)));
+        // Vertex mode: 1 m before, at and after the corner, then the end; on 1 m legs the points never run back.
+        Assert.Equal(new[] { "0,0", "9,0", "10,0", "10,1", "10,10", "0,0", "1,0", "1,1", "2,1" }, Xy(Canvas.Out<Point3d>(vertex, 0)));
         Error(zero, "Distance must be > 0.");
     }
 
@@ -206,7 +206,7 @@ public class CurveToolTests
         Assert.Equal(2.5 * Math.PI + 8, result[1]!.GetLength(), 6);
         Assert.Same(curves[2], result[2]); // already touching
         Assert.Null(result[3]);            // ray runs away from the target
-        Assert.Equal("0,0 10,0", Ends(Canvas.Out<Curve>(fromStart, 0).Single()));
+        Assert.Equal("10,0 0,0", Ends(Canvas.Out<Curve>(fromStart, 0).Single()));
     }
 
     [Fact]

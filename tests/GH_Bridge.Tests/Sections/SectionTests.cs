@@ -290,6 +290,8 @@ public class SectionTests
         var read = Read("box.json");
         var station = new Plane(new Point3d(10, 0, 0), Vector3d.YAxis, Vector3d.ZAxis);
         var eval = Evaluate(read, 0, Plane.WorldXY, station);
+        // R 0.8 at every corner of a 1 x 10 m rectangle: each short edge is shared out, 0.4995 to each corner.
+        var narrow = Evaluate(Read(Pasted("Narrow", "", """{ "Id": "A1", "Coord": [-0.5, 0], "R": 0.8 }, { "Id": "A2", "Coord": [0.5, 0], "R": 0.8 }, { "Id": "A3", "Coord": [0.5, 10], "R": 0.8 }, { "Id": "A4", "Coord": [-0.5, 10], "R": 0.8 }""")), 0);
         canvas.Solve();
 
         Assert.Equal(Round(OuterLength, CellLength, DuctLength, OuterLength, CellLength, DuctLength), Lengths(eval));
@@ -316,6 +318,8 @@ public class SectionTests
         var arcMid = new Point3d(1.8 + 0.2 * Math.Sqrt(0.5), -1.8 - 0.2 * Math.Sqrt(0.5), 0);
         Assert.True(outline.ClosestPoint(arcMid, out t) && outline.PointAt(t).DistanceTo(arcMid) < 1e-6);
         Assert.True(outline.ClosestPoint(new Point3d(-1.95, -1.95, 0), out t) && outline.PointAt(t).DistanceTo(new Point3d(-1.95, -1.95, 0)) < 1e-9);
+        Assert.Equal(18.004 + 0.999 * Math.PI, Canvas.Out<Curve>(narrow, 0)[0].GetLength(), 6);
+        Assert.StartsWith("Loop \"Outer\": One or more corner R/F values are too large", Assert.Single(Canvas.Messages(narrow, Level.Warning)));
     }
 
     [Fact]

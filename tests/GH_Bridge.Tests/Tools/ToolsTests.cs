@@ -197,6 +197,7 @@ public class ToolsTests
         var sequential = Tool<RebarSplicePatternComponent>(("C", new[] { axis, line }), ("Tok", new[] { "F@6", "R@9" }), ("Lap", 1.0));
         var symmetric = Tool<RebarSplicePatternComponent>(("C", line), ("Tok", new[] { "F@6", "R@9" }), ("Lap", 1.0), ("Sym", true));
         var fixedOnly = Tool<RebarSplicePatternComponent>(("C", new[] { line, new LineCurve(Point3d.Origin, new Point3d(20, 0, 0)) }), ("Tok", new[] { "10", "F@12" }), ("Lap", 1.0));
+        var crowded = Tool<RebarSplicePatternComponent>(("C", line), ("Tok", new[] { "P@10", "P@10.5", "P@20" }), ("Lap", 1.0));
         deck.Canvas.Solve();
 
         // 40 m: F@6, then 35 m filled by 9 m pieces, the middle one 3; 30 m: 25 m in three 9s.
@@ -213,5 +214,8 @@ public class ToolsTests
         // 10 + 12 - 1 = 21 m covered: 9 m short of 30, 1 m over 20.
         Assert.Equal(new[] { -9.0, 1 }, Canvas.Out<double>(fixedOnly, 3));
         Assert.Equal(new[] { true, true }, Canvas.Out<bool>(fixedOnly, 4));
+        // The lap at 10.5 overlaps the one at 10, so it is skipped and flagged.
+        Assert.Equal(new[] { 10.5, 11, 10.5 }, Canvas.Out<double>(crowded, 2));
+        Assert.True(Canvas.Out<bool>(crowded, 4).Single());
     }
 }

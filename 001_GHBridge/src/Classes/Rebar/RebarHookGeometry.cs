@@ -148,10 +148,15 @@ namespace GH_Bridge.Classes.Rebar
                 return false;
             }
 
-            // Distinct ids can still share one position. DirectionalHookPoints then throws, and
-            // that exception propagates out of ExtendWithHooks.
+            // Distinct ids can still share one position, which defines no direction.
             if (token.Mode == RebarHookMode.Directional)
             {
+                Vector2d refDir = refB - refA;
+                if (!refDir.Unitize())
+                {
+                    error = $"hook reference \"{token.RefFromId}:{token.RefToId}\" points coincide - cannot define a direction.";
+                    return false;
+                }
                 (Point2d legOneEnd, Point2d legTwoEnd) = DirectionalHookPoints(to, refA, refB, token.Leg1, token.Leg2);
 
                 if (token.Leg1 > 1e-9) points.Add(legOneEnd);

@@ -245,12 +245,13 @@ namespace GH_Bridge.Classes.Rebar
 
             var pieces = new List<SplicePiece>();
             double cursor = 0.0;
+            double previousEnd = 0.0;
             foreach (double center in centers)
             {
                 double overlapEnd = center + 0.5 * lap;
-                // A center is skipped when its lap does not start past the current piece start (0
+                // A center is skipped when its lap does not start past the previous lap's end (0
                 // for the first) or its lap reaches the rail end.
-                if (center - 0.5 * lap <= cursor + 1e-9 || overlapEnd >= length - 1e-9) // check the overlapping ranges, as well as lend being covered
+                if (center - 0.5 * lap <= previousEnd + 1e-9 || overlapEnd >= length - 1e-9) // check the overlapping ranges, as well as lend being covered
                 {
                     hasError = true;
                     continue;
@@ -259,6 +260,7 @@ namespace GH_Bridge.Classes.Rebar
                 // edge. With length 20, lap 2 and a center of 10 this gives (0,11) and (9,20).
                 pieces.Add(new SplicePiece(cursor, overlapEnd, "P", overlapEnd - cursor, flip: false));
                 cursor = center - 0.5 * lap;
+                previousEnd = overlapEnd;
             }
 
             // The tail piece is always added, so even with every center skipped one piece covers

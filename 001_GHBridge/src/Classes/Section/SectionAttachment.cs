@@ -25,6 +25,8 @@ namespace GH_Bridge.Classes.Section
         /// every variable it also declares, so the host resolves against the same values.</summary>
         public SectionAttachment WithSharedVariables(Dictionary<string, double> variables)
         {
+            // With no host there is nothing to share, so the copy keeps only the anchor ids.
+            if (Host == null) return new SectionAttachment { HostAnchorId = HostAnchorId, OwnAnchorId = OwnAnchorId };
             // Names match case-insensitively, so a value for "H" replaces the host's "h". Null
             // counts as no values, which leaves the host unchanged.
             var shared = new Dictionary<string, double>(variables ?? new Dictionary<string, double>(), StringComparer.OrdinalIgnoreCase);

@@ -24,6 +24,18 @@ namespace GH_Bridge.Classes.Section
             // Fewer than three corners are returned as a closed polyline with no rounding.
             if (n < 3) return new PolylineCurve(ClosedCopy(corners));
 
+            // The setback corner j asks for before any capping: R / tan(angle / 2) for a radius,
+            // F for a chamfer, 0 for a sharp, degenerate or straight corner.
+            double Setback(int j)
+            {
+                var toPrev = corners[(j - 1 + n) % n] - corners[j];
+                var toNext = corners[(j + 1) % n] - corners[j];
+                if (toPrev.Length < 1e-9 || toNext.Length < 1e-9) return 0.0;
+                if (radius[j] <= 1e-9) return chamfer[j] > 1e-9 ? chamfer[j] : 0.0;
+                var angle = Vector3d.VectorAngle(toPrev, toNext);
+                return angle < 1e-6 || angle > Math.PI - 1e-6 ? 0.0 : radius[j] / Math.Tan(angle / 2.0);
+            }
+
             // Both start as the corner itself, so sharp corners join their two edges directly.
             var trimmedStart = new Point3d[n];
             var trimmedEnd = new Point3d[n];
@@ -65,8 +77,14 @@ namespace GH_Bridge.Classes.Section
                     tangentLen = f;
                 }
 
-                // Capped at 99.9% of the shorter adjacent edge.
-                var maxTangent = 0.999 * Math.Min(prevLen, nextLen);
+                // Capped at 99.9% of the shorter adjacent edge. Where this corner and its
+                // neighbour together want more than their shared edge, the edge is split between
+                // them in proportion, so the two setbacks do not overlap.
+                var wantPrev = Setback((i - 1 + n) % n);
+                var wantNext = Setback((i + 1) % n);
+                var prevCap = tangentLen + wantPrev > prevLen ? prevLen * tangentLen / (tangentLen + wantPrev) : prevLen;
+                var nextCap = tangentLen + wantNext > nextLen ? nextLen * tangentLen / (tangentLen + wantNext) : nextLen;
+                var maxTangent = 0.999 * Math.Min(prevCap, nextCap);
                 if (tangentLen > maxTangent)
                 {
                     // One shared message for all corners. It does not name which corner was

@@ -191,8 +191,13 @@ namespace GH_Bridge.Components.Curves
                 arcS = Math.Max(0, Math.Min(arcS, totalLength));
                 return crv.LengthParameter(arcS, out double t) ? crv.PointAt(t) : null;
             }
+            double lastS = 0;
             void AddS(double arcS)
             {
+                // A position behind the last one added is skipped, so the points never run
+                // backwards where segments are shorter than twice dist.
+                if (arcS < lastS) return;
+                lastS = arcS;
                 Point3d? p = PtAtS(arcS);
                 if (p.HasValue) AddUnique(pts, p.Value);
             }
@@ -211,7 +216,7 @@ namespace GH_Bridge.Components.Curves
                     if (!isLastSeg)
                     {
                         // When dist is longer than this segment, segEnd - dist falls inside an
-                        // earlier segment.
+                        // earlier segment; AddS skips it when it lies behind the last point.
                         AddS(segEnd - dist);
                         AddS(segEnd);
                         AddS(segEnd + dist);

@@ -98,10 +98,9 @@ namespace GH_Bridge.Components.Curves
             if (!PlanarRay.RayHit(lo, dirUv, pl2Uv, out var bestU, out _)) return null;
 
             var hitXyz = PlanarRay.UvToXyz(pl, bestU);
-            // A linear curve is replaced by a straight line from its kept end to the hit. With
-            // From Start the line runs from the old end to the hit, so its direction is the
-            // reverse of the input.
-            if (crv1.IsLinear(tol)) return new LineCurve(fromStart ? crv1.PointAtEnd : crv1.PointAtStart, hitXyz);
+            // A linear curve is replaced by a straight line between its kept end and the hit,
+            // running the same way as the input.
+            if (crv1.IsLinear(tol)) return fromStart ? new LineCurve(hitXyz, crv1.PointAtEnd) : new LineCurve(crv1.PointAtStart, hitXyz);
 
             return CurveExtend.TrimExtendToPoint(crv1, fromStart, hitXyz, tol);
         }

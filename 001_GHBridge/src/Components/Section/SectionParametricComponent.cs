@@ -530,9 +530,9 @@ internal class SectionParametricAttributes : GH_ComponentAttributes
     {
         base.Render(canvas, graphics, channel);
 
-        // Dividers are drawn on only one channel, so they are drawn once per canvas render rather
-        // than once per channel.
-        if (channel != GH_CanvasChannel.Wires || _dividers.Count == 0)
+        // Dividers are drawn on the Objects channel only, after the component body, so they are
+        // drawn once per canvas render and not painted over.
+        if (channel != GH_CanvasChannel.Objects || _dividers.Count == 0)
         {
             return;
         }
