@@ -61,7 +61,7 @@ namespace GH_Bridge.Components.Axis
 
         protected override void SolveInstance(IGH_DataAccess DA)
         {
-            GH_Axis gh_axis = null;
+            GH_Axis axis = null;
             var stations = new List<AxisStation>();
 
             string fromName = null;
@@ -69,13 +69,13 @@ namespace GH_Bridge.Components.Axis
 
             List<string> distributionText = new List<string>();
 
-            if (!DA.GetData(0, ref gh_axis)) return;
+            if (!DA.GetData(0, ref axis)) return;
             if (!DA.GetDataList(1, stations)) return;
             if (!DA.GetData(2, ref fromName)) return;
             if (!DA.GetData(3, ref toName)) return;
             if (!DA.GetDataList(4, distributionText)) return;
 
-            if (gh_axis?.Value?.Geometry == null)
+            if (axis?.Value?.Geometry == null)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Axis input has no geometry.");
                 return;
@@ -127,7 +127,7 @@ namespace GH_Bridge.Components.Axis
                 return;
             }
 
-            Curve curve = gh_axis.Value.Geometry;
+            Curve curve = axis.Value.Geometry;
             double tLo;
             // The lower station's distance along the curve is measured from the curve start, not
             // taken from its station value. Points are then found at distLo + local, while station

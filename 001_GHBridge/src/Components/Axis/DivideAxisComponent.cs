@@ -44,7 +44,7 @@ public class DivideAxisComponent : GH_Component
     protected override void SolveInstance(IGH_DataAccess DA)
     {
         GH_Axis axis = null;
-        var guides = new List<GH_Bridge.Classes.Axis.AxisStation>();
+        var guides = new List<AxisStation>();
         string fromName = null;
         string toName = null;
         double spacing = 0;
@@ -68,14 +68,14 @@ public class DivideAxisComponent : GH_Component
         }
 
         // Names match case-insensitively, and the first match wins if a name is repeated.
-        GH_Bridge.Classes.Axis.AxisStation fromStation = guides.FirstOrDefault(s => string.Equals(s.Name, fromName, StringComparison.OrdinalIgnoreCase));
+        AxisStation fromStation = guides.FirstOrDefault(s => string.Equals(s.Name, fromName, StringComparison.OrdinalIgnoreCase));
         if (fromStation == null)
         {
             AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"No station named \"{fromName}\" in Stations.");
             return;
         }
 
-        GH_Bridge.Classes.Axis.AxisStation toStation = guides.FirstOrDefault(s => string.Equals(s.Name, toName, StringComparison.OrdinalIgnoreCase));
+        AxisStation toStation = guides.FirstOrDefault(s => string.Equals(s.Name, toName, StringComparison.OrdinalIgnoreCase));
         if (toStation == null)
         {
             AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"No station named \"{toName}\" in Stations.");
@@ -84,8 +84,8 @@ public class DivideAxisComponent : GH_Component
 
         // From and To may come in either order. The domain always runs from the lower Station
         // value to the higher one.
-        GH_Bridge.Classes.Axis.AxisStation lowEnd = fromStation.Station <= toStation.Station ? fromStation : toStation;
-        GH_Bridge.Classes.Axis.AxisStation highEnd = fromStation.Station <= toStation.Station ? toStation : fromStation;
+        AxisStation lowEnd = fromStation.Station <= toStation.Station ? fromStation : toStation;
+        AxisStation highEnd = fromStation.Station <= toStation.Station ? toStation : fromStation;
         double sLo = lowEnd.Station;
         double sHi = highEnd.Station;
         double domain = sHi - sLo;
@@ -136,53 +136,51 @@ public class DivideAxisComponent : GH_Component
             .Select(g => (Distance: g.Station - sLo, g.Name))
             .ToList();
 
-        var stations = new List<double>();
+        var distances = new List<double>();
         // If the spacing covers the whole domain, only the two ends are emitted.
         if (spacing >= domain - 1e-12)
         {
-            stations.Add(0);
-            stations.Add(domain);
+            distances.Add(0);
+            distances.Add(domain);
         }
         else
         {
             // Example: domain 10, spacing 3 gives 0, 3, 6, 9, and then 10 is appended. Domain 9,
             // spacing 3 gives 0, 3, 6, 9 with nothing appended.
             for (int s = 0; s <= (int)(domain / spacing); s++)
-                stations.Add(s * spacing);
-            if (Math.Abs(stations[stations.Count - 1] - domain) > 1e-9)
-                stations.Add(domain);
+                distances.Add(s * spacing);
+            if (Math.Abs(distances[distances.Count - 1] - domain) > 1e-9)
+                distances.Add(domain);
         }
-        stations.Sort();
+        distances.Sort();
         var uniqueDistances = new List<double>();
-        foreach (double sd in stations)
+        foreach (double sd in distances)
         {
             // When two distances are within 1e-6 of each other, the earlier one is kept.
             if (uniqueDistances.Count == 0 || sd - uniqueDistances[uniqueDistances.Count - 1] > 1e-6)
                 uniqueDistances.Add(sd);
         }
-        stations = uniqueDistances;
+        distances = uniqueDistances;
 
-        var outStations = new List<GH_Bridge.Classes.Axis.AxisStation>();
+        var outStations = new List<AxisStation>();
         var outPlanes = new List<Plane>();
         Vector3d? previousDir = null;
 
-        foreach (double sd in stations)
+        foreach (double sd in distances)
         {
-            double stationSIn = sLo + sd;
+            double station = sLo + sd;
             // The lookup uses Station values (sLo + sd), the same reference as the guides, not
             // curve length.
-            Vector3d guideDir = AxisDirectionInterpolation.GuideAt(stationSIn, guideStations, guideDirections);
+            Vector3d guideDir = AxisDirectionInterpolation.GuideAt(station, guideStations, guideDirections);
             // This keeps each plane's direction on the same side as the previous one, so it never
             // turns half a revolution between neighbours.
             if (previousDir.HasValue && Vector3d.Multiply(guideDir, previousDir.Value) < 0)
                 guideDir.Reverse();
             previousDir = guideDir;
 
-            double lIn = lLo + sd;
-            double tParam;
             // A distance beyond the curve is skipped without a message. Stations and Planes stay
             // aligned because both are added together below.
-            if (!curve.LengthParameter(lIn, out tParam))
+            if (!curve.LengthParameter(lLo + sd, out double tParam))
                 continue;
             Point3d point = curve.PointAt(tParam);
             // guideDir becomes the plane's X axis. World Z is the second in-plane direction.
@@ -200,7 +198,7 @@ public class DivideAxisComponent : GH_Component
                     break;
                 }
             }
-            outStations.Add(new GH_Bridge.Classes.Axis.AxisStation { Station = stationSIn, Name = stationName, Plane = plane });
+            outStations.Add(new AxisStation { Station = station, Name = stationName, Plane = plane });
             outPlanes.Add(plane);
         }
 

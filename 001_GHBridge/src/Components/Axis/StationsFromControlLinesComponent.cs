@@ -64,7 +64,7 @@ public class StationsFromControlLinesComponent : GH_Component
 
         Curve axisCurve = axisGoo.Value.Geometry;
 
-        var resolved = new List<(double Distance, Vector3d PlaneYAxis, int Index)>();
+        var resolved = new List<(double Distance, Vector3d PlaneXAxis, int Index)>();
         for (int i = 0; i < controlLines.Count; i++)
         {
             Curve line = controlLines[i];
@@ -94,7 +94,7 @@ public class StationsFromControlLinesComponent : GH_Component
 
         // Re-expressed relative to the first station along the axis.
         double firstStation = resolved[0].Distance;
-        var outStations = new List<GH_Bridge.Classes.Axis.AxisStation>();
+        var outStations = new List<AxisStation>();
         for (int i = 0; i < resolved.Count; i++)
         {
             var r = resolved[i];
@@ -109,8 +109,8 @@ public class StationsFromControlLinesComponent : GH_Component
             Point3d point = axisCurve.PointAt(tAxis);
             // The resolved vector is passed as the plane's X direction, matching the planes built
             // by the other station components.
-            var plane = new Plane(point, r.PlaneYAxis, Vector3d.ZAxis);
-            outStations.Add(new GH_Bridge.Classes.Axis.AxisStation
+            var plane = new Plane(point, r.PlaneXAxis, Vector3d.ZAxis);
+            outStations.Add(new AxisStation
             {
                 Station = r.Distance - firstStation, // offset so the first station along the axis = 0
                 Name = $"Stn{r.Index + 1}",
@@ -119,14 +119,14 @@ public class StationsFromControlLinesComponent : GH_Component
         }
 
         var outPlanes = outStations.Select(st => st.Plane).ToList();
-        var wirdGaps = new List<double>();
+        var outGaps = new List<double>();
         // With a single station, Gaps is empty.
         for (int i = 1; i < outStations.Count; i++)
-            wirdGaps.Add(outStations[i].Station - outStations[i - 1].Station);
+            outGaps.Add(outStations[i].Station - outStations[i - 1].Station);
 
         DA.SetDataList(0, outStations);
         DA.SetDataList(1, outPlanes);
-        DA.SetDataList(2, wirdGaps);
+        DA.SetDataList(2, outGaps);
         // The first station is always 0, so the last Station is the full length. It is 0 when only
         // one line resolves.
         DA.SetData(3, outStations[outStations.Count - 1].Station);

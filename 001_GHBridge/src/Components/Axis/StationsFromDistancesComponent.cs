@@ -56,7 +56,7 @@ public class StationsFromDistancesComponent : GH_Component
 
         Curve axisCurve = axisGoo.Value.Geometry;
 
-        var outStations = new List<GH_Bridge.Classes.Axis.AxisStation>();
+        var outStations = new List<AxisStation>();
         var outPlanes = new List<Plane>();
         for (int i = 0; i < distances.Count; i++)
         {
@@ -75,7 +75,7 @@ public class StationsFromDistancesComponent : GH_Component
             // direction.
             var plane = new Plane(point, yAxis, Vector3d.ZAxis);
 
-            outStations.Add(new GH_Bridge.Classes.Axis.AxisStation
+            outStations.Add(new AxisStation
             {
                 Station = distance,
                 Name = $"Stn{i + 1}",

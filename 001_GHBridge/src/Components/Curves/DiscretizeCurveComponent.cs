@@ -131,8 +131,7 @@ namespace GH_Bridge.Components.Curves
             // added below.
             for (double s = 0; s <= total + 1e-9; s += dist)
             {
-                double s2 = Math.Min(s, total);
-                if (seg.LengthParameter(s2, out double t)) pts.Add(seg.PointAt(t));
+                if (seg.LengthParameter(Math.Min(s, total), out double t)) pts.Add(seg.PointAt(t));
             }
 
             Point3d end = seg.PointAtEnd;

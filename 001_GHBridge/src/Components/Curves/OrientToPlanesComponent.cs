@@ -125,16 +125,16 @@ namespace GH_Bridge.Components.Curves
         /// Flips every plane whose X axis points against the first plane's X axis, so
         /// that all planes share one X-axis direction before the template is copied.
         /// </summary>
-        private static void UnifyPlanesXAxis(List<Plane> plans)
+        private static void UnifyPlanesXAxis(List<Plane> planes)
         {
-            var refX = plans[0].XAxis;
+            var refX = planes[0].XAxis;
             // A degenerate reference axis leaves every plane as it was.
             if (refX.IsTiny()) return;
             refX.Unitize();
 
-            for (var i = 0; i < plans.Count; i++)
+            for (var i = 0; i < planes.Count; i++)
             {
-                var x = plans[i].XAxis;
+                var x = planes[i].XAxis;
                 if (x.IsTiny()) continue;
                 x.Unitize();
                 // Only a negative dot product (more than 90 degrees apart) flips the plane.
@@ -143,7 +143,7 @@ namespace GH_Bridge.Components.Curves
                 {
                     // Negating X while keeping Y also negates the normal. That is a half-turn
                     // about Y, so the plane stays right-handed.
-                    plans[i] = new Plane(plans[i].Origin, -plans[i].XAxis, plans[i].YAxis);
+                    planes[i] = new Plane(planes[i].Origin, -planes[i].XAxis, planes[i].YAxis);
                 }
             }
         }

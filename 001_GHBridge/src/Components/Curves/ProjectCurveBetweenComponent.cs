@@ -86,10 +86,10 @@ namespace GH_Bridge.Components.Curves
                 PlanarRay.TryTangentDirUv(crv1, true, pl, tol, out var dir0) &&
                 PlanarRay.TryRemapUv(pl, crv1.PointAtStart, out var lo0))
             {
-                var pl2 = PlanarRay.ToUvPolyline(crv2Start, pl, tol, 64);
+                var crv2Uv = PlanarRay.ToUvPolyline(crv2Start, pl, tol, 64);
                 // Only the hit point is used, mapped back from UV to world coordinates.
-                if (PlanarRay.RayHit(lo0, dir0, pl2, out var bestU0, out _))
-                    h0Xyz = PlanarRay.UvToXyz(pl, bestU0);
+                if (PlanarRay.RayHit(lo0, dir0, crv2Uv, out var hit0, out _))
+                    h0Xyz = PlanarRay.UvToXyz(pl, hit0);
             }
 
             // This mirrors the start case, using the end point and end tangent.
@@ -98,9 +98,9 @@ namespace GH_Bridge.Components.Curves
                 PlanarRay.TryTangentDirUv(crv1, false, pl, tol, out var dir1) &&
                 PlanarRay.TryRemapUv(pl, crv1.PointAtEnd, out var lo1))
             {
-                var pl3 = PlanarRay.ToUvPolyline(crv3End, pl, tol, 64);
-                if (PlanarRay.RayHit(lo1, dir1, pl3, out var bestU1, out _))
-                    h1Xyz = PlanarRay.UvToXyz(pl, bestU1);
+                var crv3Uv = PlanarRay.ToUvPolyline(crv3End, pl, tol, 64);
+                if (PlanarRay.RayHit(lo1, dir1, crv3Uv, out var hit1, out _))
+                    h1Xyz = PlanarRay.UvToXyz(pl, hit1);
             }
 
             // A straight segment between the two hit points is the exact, canonical

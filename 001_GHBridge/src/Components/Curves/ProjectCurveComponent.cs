@@ -57,12 +57,12 @@ namespace GH_Bridge.Components.Curves
             var outputs = new List<Curve>();
             // A single target is shared by all curves. Otherwise only the first min(curves,
             // targets) pairs are solved, so 3 curves and 2 targets give 2 outputs.
-            var oneToOne = crv2s.Count == 1 && curves.Count >= 1;
-            var count = oneToOne ? curves.Count : Math.Min(curves.Count, crv2s.Count);
+            var sharedTarget = crv2s.Count == 1 && curves.Count >= 1;
+            var count = sharedTarget ? curves.Count : Math.Min(curves.Count, crv2s.Count);
 
             for (var i = 0; i < count; i++)
             {
-                var c2 = oneToOne ? crv2s[0] : crv2s[i];
+                var c2 = sharedTarget ? crv2s[0] : crv2s[i];
                 outputs.Add(SolveOne(curves[i], c2, pl, fromStart, tol));
             }
             DA.SetDataList(0, outputs);
@@ -93,11 +93,11 @@ namespace GH_Bridge.Components.Curves
             var basePoint = crv1.PointAt(fromStart ? crv1.Domain.T0 : crv1.Domain.T1);
             if (!PlanarRay.TryRemapUv(pl, basePoint, out var lo)) return null;
 
-            var pl2Uv = PlanarRay.ToUvPolyline(crv2, pl, tol, 64);
+            var crv2Uv = PlanarRay.ToUvPolyline(crv2, pl, tol, 64);
             // No hit along the ray yields null for this curve.
-            if (!PlanarRay.RayHit(lo, dirUv, pl2Uv, out var bestU, out _)) return null;
+            if (!PlanarRay.RayHit(lo, dirUv, crv2Uv, out var hit, out _)) return null;
 
-            var hitXyz = PlanarRay.UvToXyz(pl, bestU);
+            var hitXyz = PlanarRay.UvToXyz(pl, hit);
             // A linear curve is replaced by a straight line between its kept end and the hit,
             // running the same way as the input.
             if (crv1.IsLinear(tol)) return fromStart ? new LineCurve(hitXyz, crv1.PointAtEnd) : new LineCurve(crv1.PointAtStart, hitXyz);
