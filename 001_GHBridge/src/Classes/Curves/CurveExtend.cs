@@ -16,13 +16,13 @@ namespace GH_Bridge.Classes.Curves
                 var p0 = c.PointAtStart;
                 var p1 = c.PointAtEnd;
 
-                // Project both endpoints onto the cut plane (used to build the 2‑D lengthen frame).
+                // Map both endpoints into the reference plane (the 2-D frame the line is lengthened in).
                 bool s0 = pl.RemapToPlaneSpace(p0, out Point3d q0);
                 bool s1 = pl.RemapToPlaneSpace(p1, out Point3d q1);
 
                 if (!s0 || !s1)
                 {
-                    // Plane frame is degenerate (e.g. collinear cut points, zero‑area plane);
+                    // Plane frame is degenerate (an invalid plane);
                     // fall back to a direction taken straight from the endpoints.
                     var fallbackDir = p1 - p0;
                     if (fallbackDir.IsTiny()) return c;

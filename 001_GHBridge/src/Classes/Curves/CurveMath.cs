@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace GH_Bridge.Classes.Curves
 {
-    // Native curve/number machinery (no Rhino) — Division parameter math: breakpoints, clamp, sort+uniq.
+    // Division distance math with no Rhino types: clamp, even and fixed-step distances, sort and de-duplicate.
     internal static class CurveMath
     {
         public static double ClampLen(double d, double length)
@@ -37,7 +37,7 @@ namespace GH_Bridge.Classes.Curves
             var dists = new List<double>();
             // Stations sit at equal fractions: nDiv 4 over 0..10 gives 0, 2.5, 5, 7.5, 10.
             for (int i = 0; i <= nDiv; i++)
-                dists.Add(sStart + length * i / (double)nDiv);
+                dists.Add(sStart + length * i / nDiv);
             return UniqueSorted(dists);
         }
 

@@ -144,13 +144,13 @@ namespace GH_Bridge.Classes.Rebar
         {
             double[] cum = CumulativeForward(rail, out double perimeter);
             (double sU, Point2d sP) = Resolve(rail, cum, start);
-            (double eU, Point2d ePPos) = Resolve(rail, cum, end);
+            (double eU, Point2d eP) = Resolve(rail, cum, end);
 
             // Distances from start to end going forward / backward, both in [0, perimeter).
             double dFwd = Mod(eU - sU, perimeter), dBwd = Mod(sU - eU, perimeter);
             // The ends are compared by position, not by arc-length, so any two anchors that land
             // on the same point give a full circuit.
-            if (sP.DistanceTo(ePPos) <= Tol)
+            if (sP.DistanceTo(eP) <= Tol)
             {
                 // Same point both ends: a full circuit, following the rail's own direction.
                 var circuit = new List<Point2d> { sP };
@@ -196,7 +196,7 @@ namespace GH_Bridge.Classes.Rebar
 
             var path = new List<Point2d> { sP };
             path.AddRange(middle.Select(x => x.P));
-            path.Add(ePPos);
+            path.Add(eP);
             return path;
         }
     }

@@ -46,13 +46,13 @@ namespace GH_Bridge.Classes.Rebar
         /// get visibly different shades.</summary>
         public static Color ForMark(double diameter, int markIndex)
         {
-            Color base_ = ForDiameter(diameter);
+            Color baseColor = ForDiameter(diameter);
             // Math.Abs lets negative indices map too (int.MinValue throws). Past eight marks the
             // shades repeat, so a ninth mark matches the first.
             double t = MarkSteps[Math.Abs(markIndex) % MarkSteps.Length];
             return t >= 0
-                ? Blend(base_, Color.White, t)
-                : Blend(base_, Color.Black, -t);
+                ? Blend(baseColor, Color.White, t)
+                : Blend(baseColor, Color.Black, -t);
         }
 
         /// <summary>
@@ -100,13 +100,13 @@ namespace GH_Bridge.Classes.Rebar
             int bestClass = 0; double bestScale = 1, bestScore = double.MaxValue;
             foreach (double scale in UnitToMm)
             {
-                double nativeEquivalent = diameter * scale;
+                double diameterMm = diameter * scale;
                 for (int i = 0; i < Classes.Length; i++)
                 {
                     // The log ratio scores being too large and too small alike. 0.5 read as inches
                     // is 12.7 mm against 12.4, a score of about 0.024, which beats any mm or metre
                     // reading, so it resolves to inches.
-                    double score = Math.Abs(Math.Log(nativeEquivalent / Classes[i].Size));
+                    double score = Math.Abs(Math.Log(diameterMm / Classes[i].Size));
                     // The strict < makes the earlier unit, then the earlier class, win a tie.
                     if (score < bestScore) { bestScore = score; bestClass = i; bestScale = scale; }
                 }

@@ -21,16 +21,14 @@ namespace GH_Bridge.Classes.Rebar
             error = null;
             if (path.Count < 2) return path;
 
-            List<Point2d>? startPts;
             // The start end is resolved with the first segment reversed, so "travel direction"
             // points out of the bar at path[0], the same as at the end.
             if (!TryResolveEnd(startToken, path[1], path[0], rails, hooksById, diameter,
-                    containmentPolygon, wantInside, out startPts, out error))
+                    containmentPolygon, wantInside, out List<Point2d>? startPts, out error))
                 return null;
 
-            List<Point2d>? endPts;
             if (!TryResolveEnd(endToken, path[path.Count - 2], path[path.Count - 1], rails, hooksById, diameter,
-                    containmentPolygon, wantInside, out endPts, out error))
+                    containmentPolygon, wantInside, out List<Point2d>? endPts, out error))
                 return null;
 
             //Reject any hook point that resolved outside the enclosing Outer rail's polygon.
@@ -119,8 +117,7 @@ namespace GH_Bridge.Classes.Rebar
                 // Example: ExtensionDiameters 10 on a 12 bar gives a 120 leg.
                 Double hookLength = def.ExtensionDiameters * diameter;
                 Double angleRad = def.AngleDeg * Math.PI / 180.0;
-                Point2d hookEnd = CatalogHookPoint(from, to, angleRad, hookLength, containmentPolygon, wantInside);
-                points.Add( hookEnd );
+                points.Add(CatalogHookPoint(from, to, angleRad, hookLength, containmentPolygon, wantInside));
 
                 return true;
             }
@@ -132,7 +129,7 @@ namespace GH_Bridge.Classes.Rebar
                 Vector2d dir = to - from;
                 if (!dir.Unitize())
                 {
-                    error = $"cannot extend a hook from a zero-length path segment.";
+                    error = "cannot extend a hook from a zero-length path segment.";
                     return false;
                 }
                 // A zero Ext length adds no point, but the segment must still be non-zero.
@@ -170,7 +167,7 @@ namespace GH_Bridge.Classes.Rebar
                 Vector2d barDir = to - from;
                 if (!barDir.Unitize())
                 {
-                    error = $"cannot extend a hook from a zero-length path segment.";
+                    error = "cannot extend a hook from a zero-length path segment.";
                     return false;
                 }
             
@@ -199,7 +196,7 @@ namespace GH_Bridge.Classes.Rebar
                 Vector2d barDir = to - from;
                 if (!barDir.Unitize())
                 {
-                    error = $"cannot ray-extend a hook from a zero-length path segment.";
+                    error = "cannot ray-extend a hook from a zero-length path segment.";
                     return false;
                 }
 
@@ -217,7 +214,7 @@ namespace GH_Bridge.Classes.Rebar
                     // Coinciding references cannot reach here: a zero segment gives det 0, and the
                     // intersection above fails.
                     refDir.Unitize();
-                    points.Add( hit + refDir * token.Leg2 );
+                    points.Add(hit + refDir * token.Leg2);
                 }
 
                 return true;
@@ -288,7 +285,7 @@ namespace GH_Bridge.Classes.Rebar
             Boolean bInside = RebarRailBuilder.PointInPolygon(optionB, containmentPolygon);
 
             if (aInside == bInside) return optionA;
-            if ((wantInside ? aInside : !aInside)) return optionA;
+            if (wantInside ? aInside : !aInside) return optionA;
             return optionB;
         }
 

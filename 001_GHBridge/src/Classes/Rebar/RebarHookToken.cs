@@ -37,8 +37,7 @@ namespace GH_Bridge.Classes.Rebar
         public static RebarHookToken Parse(String raw)
         {
             // A null input is treated as empty and so raises FormatException.
-            string inp = raw ?? String.Empty;
-            string token = inp.Trim();
+            string token = (raw ?? String.Empty).Trim();
             if (token.Length == 0) throw new FormatException("Hook token is empty.");
 
             // Patterns are tried in order Dir, Ray, Fwd, Ext, and their prefixes are

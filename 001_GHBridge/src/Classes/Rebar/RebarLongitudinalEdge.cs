@@ -20,7 +20,7 @@ namespace GH_Bridge.Classes.Rebar
             RhinoDoc? doc = RhinoDoc.ActiveDoc;
             if (doc != null)
             {
-                scale = Rhino.RhinoMath.UnitScale(
+                scale = RhinoMath.UnitScale(
                     SectionUnits.Parse(section.Unit),
                     doc.ModelUnitSystem);
             }

@@ -128,8 +128,8 @@ namespace GH_Bridge.Classes.Rebar
                 repeats = Math.Max(1, (int)Math.Ceiling((spanLength - dist) / step - 1e-9)); // number of times we have to repeat R to cover the span of rebar
 
             var lens = Enumerable.Repeat(val, repeats).ToList();
-            // Continuing the example: total 3*12 - 2*1 = 34 and leftover -4, so the middle piece
-            // shrinks to 8.
+            // R@12 with lap 1 over a span of 30 takes 3 repeats: total 3*12 - 2*1 = 34 and leftover
+            // -4, so the middle piece shrinks to 8.
             double total = repeats * val - (repeats - 1) * dist; // total length of the pattern (repeats + leftover gaps of a single R...)
             double leftover = spanLength - total; // extra span to cover (can be negative) this is the offset we should add to the middle R
             // For an even count this is the upper of the two centre pieces; 4 repeats give index
@@ -324,9 +324,9 @@ namespace GH_Bridge.Classes.Rebar
             {
                 // A non-R tail is placed once at its own length and does not stretch to meet the
                 // mirrored stack.
-                double span = forwardCoords.Count > 0 ? forwardEnd - dist : 0.0;
-                double x1 = span + tailVal;
-                pieces.Add(new SplicePiece(span, x1, tailKind.ToString(), tailVal, false));
+                double start = forwardCoords.Count > 0 ? forwardEnd - dist : 0.0;
+                double x1 = start + tailVal;
+                pieces.Add(new SplicePiece(start, x1, tailKind.ToString(), tailVal, false));
             }
             // Build a reversed (mirrored) set as a clean mirror of the forward generation.
 
@@ -335,9 +335,9 @@ namespace GH_Bridge.Classes.Rebar
             // The mirror walks inward from the far end with the same lap rule. It is then reversed
             // so coordinates ascend, and its pieces carry flip true.
             double runningEnd = length;
-            foreach (var tailBar in aLens)
+            foreach (var pieceLen in aLens)
             {
-                double x0 = runningEnd - tailBar;
+                double x0 = runningEnd - pieceLen;
                 reversedCoords.Add((x0, runningEnd));
                 runningEnd = x0 + dist;
             }
@@ -355,8 +355,8 @@ namespace GH_Bridge.Classes.Rebar
 
             // The remainder comes from piece lengths minus one lap per joint, not from the placed
             // coordinates.
-            double span2 = pieces.Count > 0 ? pieces.Sum(p => p.Length) - (pieces.Count - 1) * dist : 0.0;
-            double remainder = length - span2;
+            double coveredLength = pieces.Count > 0 ? pieces.Sum(p => p.Length) - (pieces.Count - 1) * dist : 0.0;
+            double remainder = length - coveredLength;
 
             // Only a non-R tail treats a mismatch as an error.
             if (tailKind != 'R' && Math.Abs(remainder) > 1e-6)

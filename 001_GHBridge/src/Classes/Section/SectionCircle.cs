@@ -20,6 +20,6 @@ namespace GH_Bridge.Classes.Section
         /// <summary>Center of the circle, in the section's plane.</summary>
         public SectionPoint Point { get; set; } = new SectionPoint();
 
-        public Expr Radius { get; set; } = default!;
+        public Expr Radius { get; set; }
     }
 }

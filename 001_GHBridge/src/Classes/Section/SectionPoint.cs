@@ -12,9 +12,9 @@ namespace GH_Bridge.Classes.Section
         /// </summary>
         public List<string>? Reference { get; set; } = new List<string>();
 
-        public Expr Y { get; set; } = default!;
+        public Expr Y { get; set; }
 
-        public Expr Z { get; set; } = default!;
+        public Expr Z { get; set; }
 
         public PointReferenceType Type { get; set; }
 

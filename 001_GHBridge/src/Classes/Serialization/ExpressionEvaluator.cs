@@ -28,7 +28,7 @@ public static class ExpressionEvaluator
         /// collapse, and the last one enumerated wins. A null map gives an empty lookup, so any
         /// variable then throws.
         /// </summary>
-        public DictionaryLookup(System.Collections.Generic.IDictionary<string, double> values)
+        public DictionaryLookup(IDictionary<string, double> values)
         {
             _values = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
             if (values != null)
@@ -41,7 +41,7 @@ public static class ExpressionEvaluator
         public bool TryGet(string name, out double value) => _values.TryGetValue(name, out value);
     }
 
-    public static double Evaluate(string expression, System.Collections.Generic.IDictionary<string, double> variables) => Evaluate(expression, new DictionaryLookup(variables));
+    public static double Evaluate(string expression, IDictionary<string, double> variables) => Evaluate(expression, new DictionaryLookup(variables));
 
     /// <summary>
     /// Throws FormatException for empty or malformed text, KeyNotFoundException for unknown names,

@@ -28,7 +28,7 @@ namespace GH_Bridge.Classes.Serialization
         }
 
         /// <summary>
-        /// Parse catalog JSON into hook views. Throws FormatException (carrying the underlying
+        /// Parse catalog JSON into hooks. Throws FormatException (carrying the underlying
         /// JsonException as the inner exception) on malformed JSON, a missing "Hooks" array,
         /// a hook entry without an Id, a negative ExtensionDiameters or a duplicate hook Id.
         /// </summary>

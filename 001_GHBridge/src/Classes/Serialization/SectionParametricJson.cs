@@ -24,7 +24,6 @@ public static class SectionParametricJson
 
 
 	/// <summary>Serializes <paramref name="section"/> as parametric JSON.</summary>
-	/// <inheritdoc cref="Read(string)"/>
 	public static string Write(Section.Section section, bool indented = true)
 		=> WriteSection(section).ToJsonString(new JsonSerializerOptions { WriteIndented = indented });
 
