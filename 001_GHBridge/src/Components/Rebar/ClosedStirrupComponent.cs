@@ -51,11 +51,11 @@ namespace GH_Bridge.Components.Rebar
             var pts = bar.Geometry.ToList();
             // Drops a repeated closing vertex so each corner appears once and n counts distinct
             // corners.
-            if (pts.Count > 1 && pts[0].DistanceTo(pts[pts.Count - 1]) < 2.3283064365386963e-10) pts.RemoveAt(pts.Count - 1);
+            if (pts.Count > 1 && pts[0].DistanceTo(pts[pts.Count - 1]) < RhinoMath.ZeroTolerance) pts.RemoveAt(pts.Count - 1);
 
             // open bars pass through untouched, and so do bars whose two ends leave the same
             // corner (hooked at both ends, their hook tips meeting)
-            if (!bar.Geometry.IsClosed || pts.Count < 3 || pts[1].DistanceTo(pts[pts.Count - 1]) < 2.3283064365386963e-10)
+            if (!bar.Geometry.IsClosed || pts.Count < 3 || pts[1].DistanceTo(pts[pts.Count - 1]) < RhinoMath.ZeroTolerance)
             {
                 DA.SetData(0, bar);
                 DA.SetData(1, new PolylineCurve(bar.Geometry));

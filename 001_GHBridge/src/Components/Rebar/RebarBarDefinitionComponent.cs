@@ -35,8 +35,8 @@ namespace GH_Bridge.Components.Rebar
         }
 
         /// <summary>
-        /// Passed with the port count 8 to PortLayout.Read; it holds each index 0-7 once. The 8
-        /// here and in Write must match the eight inputs registered above.
+        /// Passed with the layout version 8 to PortLayout.Read; it holds each index 0-7 once. The 8
+        /// here and in Write must be the same, and saved files carry it.
         /// </summary>
         private static readonly int[] Legacy = { 0, 2, 3, 4, 5, 1, 6, 7 };
 
@@ -92,7 +92,7 @@ namespace GH_Bridge.Components.Rebar
             }
 
             Classes.Rebar.RebarAnchor startAnchor, endAnchor;
-            RebarHookToken hookToken, hookStartToken;
+            RebarHookToken hookStartToken, hookEndToken;
             // The anchor and hook parsers report bad syntax as FormatException, which becomes the
             // component error; other exceptions are not caught.
             try
@@ -100,9 +100,9 @@ namespace GH_Bridge.Components.Rebar
                 startAnchor = RebarAnchorToken.Parse(start);
                 endAnchor = RebarAnchorToken.Parse(end);
                 // This token becomes HookStart: HkS if it has text, otherwise the shared Hook.
-                hookToken = RebarHookToken.Parse(string.IsNullOrWhiteSpace(hookStart) ? hook : hookStart);
+                hookStartToken = RebarHookToken.Parse(string.IsNullOrWhiteSpace(hookStart) ? hook : hookStart);
                 // This token becomes HookEnd: HkE if it has text, otherwise the shared Hook.
-                hookStartToken = RebarHookToken.Parse(string.IsNullOrWhiteSpace(hookEnd) ? hook : hookEnd);
+                hookEndToken = RebarHookToken.Parse(string.IsNullOrWhiteSpace(hookEnd) ? hook : hookEnd);
             }
             catch (FormatException ex)
             {
@@ -116,8 +116,8 @@ namespace GH_Bridge.Components.Rebar
                 Start = startAnchor,
                 Waypoint = (waypoint ?? string.Empty).Trim(),
                 End = endAnchor,
-                HookStart = hookToken,
-                HookEnd = hookStartToken,
+                HookStart = hookStartToken,
+                HookEnd = hookEndToken,
                 Diameter = diameter,
             };
 

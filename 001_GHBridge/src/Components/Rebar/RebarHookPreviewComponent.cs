@@ -67,9 +67,7 @@ namespace GH_Bridge.Components.Rebar
 
             // Drawn as a sharp corner at the origin, with no bend radius.
             Polyline shape = new Polyline(new[] { legStart, origin, bendEnd });
-            NurbsCurve curve = shape.ToNurbsCurve();
-
-            DA.SetData(0, curve);
+            DA.SetData(0, shape.ToNurbsCurve());
         }
 
         protected override System.Drawing.Bitmap Icon => Resources.Icons.Get("HookPv");

@@ -221,8 +221,7 @@ namespace GH_Bridge.Components.Rebar
         {
             foreach (var loop in section.Loops)
             {
-                var match = loop.Points.Any(p => string.Equals(p.Id, anchor.PointId, StringComparison.OrdinalIgnoreCase));
-                if (!match) continue;
+                if (!loop.Points.Any(p => string.Equals(p.Id, anchor.PointId, StringComparison.OrdinalIgnoreCase))) continue;
                 if (anchor.Mode == RebarAnchorMode.Vertex) return loop;
 
                 // Edge anchors: EdgeToId must also belong to this same loop.

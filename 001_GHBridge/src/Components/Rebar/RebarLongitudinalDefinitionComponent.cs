@@ -68,8 +68,8 @@ namespace GH_Bridge.Components.Rebar
         protected override void SolveInstance(IGH_DataAccess DA)
         {
             string mark = null, fromId = null, toId = null;
-            GH_Section shp = null;
-            double off = 0, d0 = 0, spacing = 0;
+            GH_Section section = null;
+            double offsetDiameter = 0, diameter = 0, spacing = 0;
             int mode = 1;
             bool offS = false, offE = false, extS = false, extE = false;
             double dS = 0, dE = 0;
@@ -77,9 +77,9 @@ namespace GH_Bridge.Components.Rebar
             // Optional inputs left empty keep the defaults set above, which match the registered
             // defaults.
             if (!DA.GetData(0, ref mark)) return;
-            if (!DA.GetData(1, ref d0)) return;
-            if (!DA.GetData(2, ref shp)) return;
-            DA.GetData(3, ref off);
+            if (!DA.GetData(1, ref diameter)) return;
+            if (!DA.GetData(2, ref section)) return;
+            DA.GetData(3, ref offsetDiameter);
 
             if (!DA.GetData(4, ref fromId)) return;
             if (!DA.GetData(5, ref toId)) return;
@@ -94,13 +94,13 @@ namespace GH_Bridge.Components.Rebar
             DA.GetData(13, ref extE);
 
             if (string.IsNullOrWhiteSpace(mark)) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Mark is empty."); return; }
-            if (shp?.Value == null) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Section input is null."); return; }
+            if (section?.Value == null) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Section input is null."); return; }
             // The trimmed Ids are the ones stored in every anchor, so surrounding spaces never
             // reach the output.
             fromId = (fromId ?? string.Empty).Trim();
             toId   = (toId   ?? string.Empty).Trim();
             if (string.IsNullOrWhiteSpace(fromId) || string.IsNullOrWhiteSpace(toId)) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "From/To are empty."); return; }
-            if (d0 <= 0)               { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Diameter must be > 0."); return; }
+            if (diameter <= 0)         { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Diameter must be > 0."); return; }
             // Tiny positive spacings are rejected as well, not only zero and negatives.
             if (spacing <= 1e-9)       { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Spacing must be > 0."); return; }
 
@@ -112,7 +112,7 @@ namespace GH_Bridge.Components.Rebar
             double L;
             try
             {
-                L = RebarLongitudinalEdge.ResolveLength(shp.Value, fromId, toId, off,
+                L = RebarLongitudinalEdge.ResolveLength(section.Value, fromId, toId, offsetDiameter,
                                                         msg => AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, msg));
             }
             catch (Exception ex) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, ex.Message); return; }
@@ -151,8 +151,8 @@ namespace GH_Bridge.Components.Rebar
                         EdgeToId   = toId,
                         Value      = s
                     },
-                    Diameter = d0,
-                    Offset   = off
+                    Diameter = diameter,
+                    Offset   = offsetDiameter
                 });
 
             DA.SetDataList(0, result);

@@ -10,7 +10,7 @@ using Rhino.Geometry;
 namespace GH_Bridge.Components.Rebar
 {
     /// <summary>
-    /// Post‑processing step for the ASSEMBLED rebars (Rb→RF→RL output): each longitudinal bar in its assembled form
+    /// Post‑processing step for the ASSEMBLED rebars (RbLongAsm output): each longitudinal bar in its assembled form
     /// is a polyline trace, whose vertices inherit the analysis‑mesh noise. The Join step
     ///
     /// 1. REBUILDS each bar as a clean curve — a cubic interpolation through the distinct trace vertices (duplicate /
@@ -269,7 +269,7 @@ namespace GH_Bridge.Components.Rebar
             // both ends move (not only those at the start); move the pieces back onto [0, length].
             double shift = 0.0;
             if (shifted)
-                shift = spec.AlternateShift > 0 ? spec.AlternateShift : 0.5 * (spec.Tokens[0].Item2 - spec.Lap);
+                shift = spec.AlternateShift > 0 ? spec.AlternateShift : 0.5 * (spec.Tokens[0].Val - spec.Lap);
 
             List<SplicePiece> pattern;
             bool misfit;

@@ -70,7 +70,7 @@ namespace GH_Bridge.Components.Rebar
         {
             GH_Section section = null;
             Plane plane = Plane.WorldXY;
-            GH_Structure<GH_Curve> coverTree = new GH_Structure<GH_Curve>();
+            GH_Structure<GH_Curve> coverTree;
             List<RebarBar> bars = new List<RebarBar>();
 
             DA.GetData(0, ref section);
@@ -100,7 +100,7 @@ namespace GH_Bridge.Components.Rebar
                     // Scales Section coordinates from the Section's own unit into the model unit,
                     // for example 0.001 for a millimetre Section in a metre model. Without an
                     // active document, coordinates are used unscaled.
-                    double metersPerUnit = doc != null
+                    double scale = doc != null
                         ? RhinoMath.UnitScale(SectionUnits.Parse(section.Value.Unit), doc.ModelUnitSystem)
                         : 1.0;
 
@@ -108,13 +108,13 @@ namespace GH_Bridge.Components.Rebar
                     {
                         var pts = new List<Point3d>();
                         bool closed = true;
-                        foreach (var byId in loop.Points)
+                        foreach (var sp in loop.Points)
                         {
                             // A loop that references any unresolved point id is skipped whole,
                             // never drawn as a partial outline.
-                            if (!points.TryGetValue(byId.Id, out var p2)) { closed = false; break; }
+                            if (!points.TryGetValue(sp.Id, out var p2)) { closed = false; break; }
                             pts.Add(SectionGeometryResolver.ToPoint3d(
-                                new Point2d(p2.X * metersPerUnit, p2.Y * metersPerUnit), plane));
+                                new Point2d(p2.X * scale, p2.Y * scale), plane));
                         }
                         if (!closed || pts.Count == 0) continue;
                         // Repeating the first point closes the polyline.

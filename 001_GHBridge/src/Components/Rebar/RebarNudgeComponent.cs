@@ -60,7 +60,7 @@ namespace GH_Bridge.Components.Rebar
                 : 1.0;
             // Contact threshold in model units, the same units MaxOverlap returns; Overlap is
             // divided back by unitScale for mm output.
-            double contactMm = contact * unitScale;
+            double contactModel = contact * unitScale;
 
             var obstacleSet = new List<RebarOverlap.Item>();
             // Obstacles need at least two points; others are dropped silently.
@@ -83,7 +83,7 @@ namespace GH_Bridge.Components.Rebar
 
             foreach (var path in treeBars.Paths)
             {
-                foreach (var goo in treeBars.get_Branch(path).Cast<IGH_Goo>())
+                foreach (var goo in treeBars.get_Branch(path))
                 {
                     // Movable bars need three or more points and a fitted plane to define the
                     // shift direction. Others pass through unchanged with shift 0 and overlap 0,
@@ -114,7 +114,7 @@ namespace GH_Bridge.Components.Rebar
                         if (ov < bestOverlap - 1e-9) { bestOverlap = ov; best = s; }    // least intrusion
                         // The first candidate within contact ends the search, even if a later one
                         // would overlap less.
-                        if (ov <= contactMm) { bestOverlap = ov; best = s; break; }     // clear
+                        if (ov <= contactModel) { bestOverlap = ov; best = s; break; }     // clear
                     }
 
                     // The chosen shift is applied to the bar's own points, not to the overlap-test
@@ -127,7 +127,7 @@ namespace GH_Bridge.Components.Rebar
                     outOverlap.Append(new GH_Number(bestOverlap / unitScale), path);
                     // A bar counts as a compromise whenever its final overlap exceeds contact,
                     // even if it was not moved.
-                    if (bestOverlap > contactMm) compromise++;
+                    if (bestOverlap > contactModel) compromise++;
                     else if (Math.Abs(best) > 1e-9) moved++;
                     else stayed++;
                 }

@@ -80,18 +80,18 @@ namespace GH_Bridge.Components.Rebar
                 }
 
                 // --- normalize to edge-vertex polygon -------------------
-                bool repaired;
+                bool fellBack;
                 // Null means no vertex polygon could be built; the raw curve is used instead and
                 // flagged.
                 var vertexCrv = RepairToVertices(crv, tol);
                 if (vertexCrv is null)
                 {
                     vertexCrv = crv.DuplicateCurve();
-                    repaired = true;
+                    fellBack = true;
                 }
                 else
                 {
-                    repaired = false;
+                    fellBack = false;
                 }
 
                 // work on a duplicate so the original stays intact
@@ -194,7 +194,7 @@ namespace GH_Bridge.Components.Rebar
                     seamOk = work.ChangeClosedCurveSeam(ct);
 
                 outCurves.Add(new PolylineCurve(polyFinal));
-                bads.Add(!seamOk || repaired);
+                bads.Add(!seamOk || fellBack);
             }
 
             DA.SetDataList(0, outCurves);

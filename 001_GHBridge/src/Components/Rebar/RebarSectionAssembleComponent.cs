@@ -58,7 +58,7 @@ namespace GH_Bridge.Components.Rebar {
 			// model units. Ids match ignoring case.
 			var resolvedScaled = resolved.ToDictionary(kv => kv.Key, kv => new Point2d(kv.Value.X * scale, kv.Value.Y * scale), StringComparer.OrdinalIgnoreCase);
 
-			var rails = new List<(RebarRail, List<Point2d>)>();
+			var rails = new List<(RebarRail rail, List<Point2d> sectionCore)>();
 			foreach (var loop in section.Value.Loops) {
 				// Only Outer loops take the exterior cover; every other loop type takes the
 				// interior cover.
@@ -76,7 +76,7 @@ namespace GH_Bridge.Components.Rebar {
 			}
 
 			// Hook extension gets every rail, not only the one the bar sits on.
-			var railsOnly = rails.Select(rs => rs.Item1).ToList();
+			var railsOnly = rails.Select(rs => rs.rail).ToList();
 
 			// hook catalog by id
 			var hooksById = new Dictionary<string, RebarHook>(StringComparer.OrdinalIgnoreCase);
@@ -93,8 +93,8 @@ namespace GH_Bridge.Components.Rebar {
 				// Rails follow the section's loop order, so when several rails carry all the
 				// tokens, the earliest loop wins.
 				foreach (var rs in rails) {
-					if (!RebarAnchorResolver.RailHasAnchor(rs.Item1, bar.Start) || !RebarAnchorResolver.RailHasAnchor(rs.Item1, bar.End)) continue;
-					if (hasWaypoint && !RebarAnchorResolver.TryIndexOf(rs.Item1, bar.Waypoint, out _)) continue;
+					if (!RebarAnchorResolver.RailHasAnchor(rs.rail, bar.Start) || !RebarAnchorResolver.RailHasAnchor(rs.rail, bar.End)) continue;
+					if (hasWaypoint && !RebarAnchorResolver.TryIndexOf(rs.rail, bar.Waypoint, out _)) continue;
 					match = rs;
 					break;
 				}
@@ -102,9 +102,9 @@ namespace GH_Bridge.Components.Rebar {
 				// rail.
 				if (match == null) {
 					var missing = new List<string>();
-					if (!rails.Any(rs => RebarAnchorResolver.RailHasAnchor(rs.Item1, bar.Start))) missing.Add($"Start (\"{bar.Start}\")");
-					if (!rails.Any(rs => RebarAnchorResolver.RailHasAnchor(rs.Item1, bar.End))) missing.Add($"End (\"{bar.End}\")");
-					if (hasWaypoint && !rails.Any(rs => RebarAnchorResolver.TryIndexOf(rs.Item1, bar.Waypoint, out _))) missing.Add($"Waypoint (\"{bar.Waypoint}\")");
+					if (!rails.Any(rs => RebarAnchorResolver.RailHasAnchor(rs.rail, bar.Start))) missing.Add($"Start (\"{bar.Start}\")");
+					if (!rails.Any(rs => RebarAnchorResolver.RailHasAnchor(rs.rail, bar.End))) missing.Add($"End (\"{bar.End}\")");
+					if (hasWaypoint && !rails.Any(rs => RebarAnchorResolver.TryIndexOf(rs.rail, bar.Waypoint, out _))) missing.Add($"Waypoint (\"{bar.Waypoint}\")");
 					string detail = missing.Count > 0
 						? $"Bar \"{bar.Id}\": {string.Join(", ", missing)} not found on any rail - check the point Id(s) against Deconstruct Section (remember the E-/I- prefix)."
 						: $"Bar \"{bar.Id}\": Start, Waypoint and End all exist, but not all on the SAME rail (mixed E-/I- prefixes).";

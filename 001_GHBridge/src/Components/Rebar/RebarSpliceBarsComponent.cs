@@ -68,7 +68,7 @@ public class RebarSpliceBarsComponent : GH_Component {
 		var results = new GH_Structure<IGH_Goo>();
 		int spliced = 0, unfit = 0;
 		foreach (var path in tree.Paths) {
-			foreach (IGH_Goo goo in tree.get_Branch(path).Cast<IGH_Goo>()) {
+			foreach (IGH_Goo goo in tree.get_Branch(path)) {
 				var bar = goo?.ScriptVariable() as RebarBar;
 				// Non-bar items, bars with fewer than two points, bars no longer than MaxL, and
 				// unlisted marks pass through unchanged on their own path. With MaxL 9, a
@@ -84,7 +84,7 @@ public class RebarSpliceBarsComponent : GH_Component {
 				if (res.HasError) unfit++;
 				spliced++;
 				foreach (var p in res.Pieces) {
-					Curve seg = Sub(crv, p.S0, p.S1);
+					Curve seg = SubcurveByLength(crv, p.S0, p.S1);
 					// A piece that can't be trimmed or isn't a polyline is dropped without a
 					// message.
 					if (seg == null || !seg.TryGetPolyline(out var piece)) continue;
@@ -112,7 +112,7 @@ public class RebarSpliceBarsComponent : GH_Component {
 	/// Clamps both stations to [0, length] and returns null for an empty or backward span. On a
 	/// length of 10, (-1, 4) trims 0 to 4 and (12, 15) gives null.
 	/// </summary>
-	private static Curve Sub(Curve crv, double s0, double s1) {
+	private static Curve SubcurveByLength(Curve crv, double s0, double s1) {
 		double len = crv.GetLength();
 		s0 = Math.Max(0, Math.Min(s0, len));
 		s1 = Math.Max(0, Math.Min(s1, len));

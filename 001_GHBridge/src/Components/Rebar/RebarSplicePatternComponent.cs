@@ -93,7 +93,7 @@ namespace GH_Bridge.Components.Rebar
             // Each curve adds any number of pieces but exactly one Check and one Warning entry.
             foreach (Curve crv in curves)
             {
-                (List<SplicePiece> pieces, double check, bool moreThanFit) =
+                (List<SplicePiece> pieces, double check, bool misfit) =
                     RebarSpliceTokens.Resolve(crv.GetLength(), tokens, lap, symmetric);
 
                 foreach (SplicePiece p in pieces)
@@ -114,7 +114,7 @@ namespace GH_Bridge.Components.Rebar
                 // The kernels return actual minus covered length; Check reports covered minus actual.
                 // 0.0 - check, not -check, so an exact fit shows 0 and not -0.
                 outChecks.Add(0.0 - check);
-                outWarnings.Add(moreThanFit);
+                outWarnings.Add(misfit);
             }
 
             DA.SetDataList(0, outCurves);
