@@ -66,7 +66,7 @@ namespace GH_Bridge.Components.Section
             if (!DA.GetData(0, ref input))
                 return;
 
-            var receiver = ReadSection(input, ((IGH_InstanceDescription)Params.Input[0]).NickName);
+            var receiver = ReadSection(input, Params.Input[0].NickName);
             if (receiver == null)
                 return;
 
@@ -81,7 +81,7 @@ namespace GH_Bridge.Components.Section
                 if (!DA.GetData(param, ref other) || string.IsNullOrWhiteSpace(other))
                     continue;
 
-                var section = ReadSection(other, ((IGH_InstanceDescription)Params.Input[param]).NickName);
+                var section = ReadSection(other, Params.Input[param].NickName);
                 // One adhered input that fails to read stops the whole solve with no output;
                 // ReadSection has already reported why.
                 if (section == null)
@@ -277,14 +277,14 @@ namespace GH_Bridge.Components.Section
             // Merge the receiver's faces at this level into disjoint spans first: the Y extent of a
             // piece that rests across two adjacent receiver faces is only carried by their union.
             var spans = new List<(double Left, double Right)>();
-            foreach (var span_piece in carried.OrderBy(s => s.Left))
+            foreach (var face in carried.OrderBy(s => s.Left))
             {
                 // Spans that touch within tol merge. Faces [0,2] and [2,5] become [0,5], so a
                 // piece [1,4] counts as carried.
-                if (spans.Count > 0 && span_piece.Left <= spans[^1].Right + tol)
-                    spans[^1] = (spans[^1].Left, Math.Max(spans[^1].Right, span_piece.Right));
+                if (spans.Count > 0 && face.Left <= spans[^1].Right + tol)
+                    spans[^1] = (spans[^1].Left, Math.Max(spans[^1].Right, face.Right));
                 else
-                    spans.Add(span_piece);
+                    spans.Add(face);
             }
 
             foreach (var (left, right) in hanging)
@@ -371,7 +371,7 @@ namespace GH_Bridge.Components.Section
         {
             // This runs only for files without ParameterData. The reader has to be writable too,
             // because the new chunk is added to it in place.
-            if (reader.FindChunk("ParameterData") is null && reader is GH_IO.Serialization.GH_IWriter document)
+            if (reader.FindChunk("ParameterData") is null && reader is GH_IO.Serialization.GH_IWriter writer)
             {
                 var inputs = new List<IGH_Param>();
                 var sourceChunks = new List<GH_IO.Serialization.GH_IReader>();
@@ -392,7 +392,7 @@ namespace GH_Bridge.Components.Section
                 if (outputChunk is not null)
                     output.Read(outputChunk);
 
-                var data = document.CreateChunk("ParameterData");
+                var data = writer.CreateChunk("ParameterData");
                 data.SetInt32("InputCount", inputs.Count);
                 for (int i = 0; i < inputs.Count; i++)
                 {

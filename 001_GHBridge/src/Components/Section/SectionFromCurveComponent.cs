@@ -155,9 +155,8 @@ namespace GH_Bridge.Components.Section
             // Point ids follow the polyline order, starting at the curve's start point.
             for (int i = 0; i < polyline.Count; i++)
             {
-                var local3d = polyline[i];
                 // Only plane-local X and Y are kept; any out-of-plane distance in Z is dropped.
-                plane.RemapToPlaneSpace(local3d, out var mapped);
+                plane.RemapToPlaneSpace(polyline[i], out var mapped);
                 // The Rhino-to-Section mapping negates the plane's Y direction.
                 loop.Points.Add(new SectionPoint($"{idPrefix}{i + 1}", mapped.X, -mapped.Y));
             }

@@ -30,8 +30,8 @@ namespace GH_Bridge.Components.Section;
 public class SectionParametricComponent : GH_Component, IGH_VariableParameterComponent
 {
     /// <summary>
-    /// Input 0 is the section list; value pins start at this index, which is why the pin counter in
-    /// SolveInstance starts at 1.
+    /// Input 0 is the section list; value pins start at this index, where the pin counter in
+    /// SolveInstance starts.
     /// </summary>
     private const int FixedInputCount = 1;
 
@@ -106,7 +106,7 @@ public class SectionParametricComponent : GH_Component, IGH_VariableParameterCom
 
         // Collect the (possibly user-overridden) value of every pin, once - the same value
         // feeds every adhered section that shares the variable.
-        int pin = 1;
+        int pin = FixedInputCount;
         var perBlockValues = new List<Dictionary<string, double>>();
         foreach (Block block in blocks)
         {
@@ -461,13 +461,13 @@ internal class SectionParametricAttributes : GH_ComponentAttributes
         _dividers.Clear();
 
         var owner = (SectionParametricComponent)Owner;
-        List<int> blocks = owner.BlockSizes;
+        List<int> blockSizes = owner.BlockSizes;
         List<IGH_Param> inputs = Owner.Params.Input;
         List<IGH_Param> outputs = Owner.Params.Output;
 
         // Pins that don't line up with the layout (for a frame, while a change is still
         // scheduled) fall back to the generic rows rather than half-moving.
-        if (blocks.Count < 2 || outputs.Count != blocks.Count || blocks.Sum() + 1 != inputs.Count)
+        if (blockSizes.Count < 2 || outputs.Count != blockSizes.Count || blockSizes.Sum() + 1 != inputs.Count)
         {
             return;
         }
@@ -476,7 +476,7 @@ internal class SectionParametricAttributes : GH_ComponentAttributes
         float y = top;
         int pin = 0;
 
-        for (int b = 0; b < blocks.Count; b++)
+        for (int b = 0; b < blockSizes.Count; b++)
         {
             if (b > 0)
             {
@@ -487,7 +487,7 @@ internal class SectionParametricAttributes : GH_ComponentAttributes
 
             float start = y;
             // The receiver block also holds the section input row.
-            int rows = blocks[b] + (b == 0 ? 1 : 0);
+            int rows = blockSizes[b] + (b == 0 ? 1 : 0);
             for (int i = 0; i < rows; i++)
             {
                 IGH_Attributes row = inputs[pin].Attributes;

@@ -104,17 +104,17 @@ namespace GH_Bridge.Components.Section
             // Starts from the template's Variables, or none if they are null. Each override
             // changes only the variables it names, and the change persists for every later
             // station.
-            var havePerStation = new Dictionary<string, double>(template.Value.Variables ?? new(), StringComparer.OrdinalIgnoreCase);
+            var currentVariables = new Dictionary<string, double>(template.Value.Variables ?? new(), StringComparer.OrdinalIgnoreCase);
             var variablesByIndex = new Dictionary<string, double>[stations.Count];
             foreach (var (station, originalIndex) in stationsAscending)
             {
                 // Stations at 0, 25, 50 and 75 with overrides "A: h=2" at 0 and "C: h=3" at 50
                 // give h = 2, 2, 3, 3.
                 if (overridesByStation.TryGetValue(station.Name ?? string.Empty, out var newValues))
-                    foreach (var kv in newValues) havePerStation[kv.Key] = kv.Value;
+                    foreach (var kv in newValues) currentVariables[kv.Key] = kv.Value;
                 // Snapshot, not the live dictionary - each station's Section must own
                 // its own variable set.
-                variablesByIndex[originalIndex] = new Dictionary<string, double>(havePerStation, StringComparer.OrdinalIgnoreCase);
+                variablesByIndex[originalIndex] = new Dictionary<string, double>(currentVariables, StringComparer.OrdinalIgnoreCase);
             }
 
             var output = new List<GH_Section>(stations.Count);

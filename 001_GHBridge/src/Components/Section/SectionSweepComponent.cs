@@ -48,8 +48,7 @@ namespace GH_Bridge.Components.Section
             Curve? rail = null;
             if (!DA.GetData(0, ref rail)) return;
 
-            GH_Structure<GH_Curve> tree = new();
-            if (!DA.GetDataTree<GH_Curve>(1, out tree)) return;
+            if (!DA.GetDataTree(1, out GH_Structure<GH_Curve> tree)) return;
 
             double tol = 0;
             DA.GetData(2, ref tol);
@@ -140,12 +139,12 @@ namespace GH_Bridge.Components.Section
                 if (stations[i].Any(c => c is null)) return $"Station [{i}] has a null curve.";
             }
 
-            var voidSolids = new List<Brep>();
+            var tubes = new List<Brep>();
 
             for (int loop = 0; loop < loopCount; loop++)
             {
                 // One profile per station for this loop, in station order.
-                var loopCurves = stations.Select(s => (Curve)s[loop]!).ToList();
+                var loopCurves = stations.Select(s => s[loop]!).ToList();
 
                 // Try Brep.CreateFromSweep first; fall back to SweepOneRail when it
                 // returns nothing.
@@ -191,12 +190,12 @@ namespace GH_Bridge.Components.Section
                 // Forces outward orientation so GetVolume below is positive and the boolean
                 // difference sees consistent solids.
                 if (tube.SolidOrientation == BrepSolidOrientation.Inward) tube.Flip();
-                voidSolids.Add(tube);
+                tubes.Add(tube);
             }
 
-            if (voidSolids.Count == 1)
+            if (tubes.Count == 1)
             {
-                solid = voidSolids[0];
+                solid = tubes[0];
                 return null;
             }
 
@@ -204,11 +203,11 @@ namespace GH_Bridge.Components.Section
             // every other tube becomes an "inner" cut out of it.
             int outerIndex = 0;
             // The strict ">" means that, on equal volumes, the earliest loop stays the outer one.
-            for (int i = 1; i < voidSolids.Count; i++)
-                if (voidSolids[i].GetVolume() > voidSolids[outerIndex].GetVolume()) outerIndex = i;
+            for (int i = 1; i < tubes.Count; i++)
+                if (tubes[i].GetVolume() > tubes[outerIndex].GetVolume()) outerIndex = i;
 
-            var outer  = voidSolids[outerIndex];
-            var others = voidSolids.Where((_, i) => i != outerIndex);
+            var outer  = tubes[outerIndex];
+            var others = tubes.Where((_, i) => i != outerIndex);
             var diff = Brep.CreateBooleanDifference(new[] { outer }, others, tol);
             // An inner tube that touches or crosses the outer tube can split the result or leave
             // it unchanged, so only a single Brep is accepted.

@@ -118,7 +118,7 @@ namespace GH_Bridge.Components.Section
             if (doc != null)
                 unitScale = RhinoMath.UnitScale(SectionUnits.Parse(goo.Value.Unit), doc.ModelUnitSystem);
 
-            var resolver = new ExpressionEvaluator.DictionaryLookup(goo.Value.Variables);
+            var lookup = new ExpressionEvaluator.DictionaryLookup(goo.Value.Variables);
 
             // Sections sharing the same Loops instance share a colour pair. Example: the third
             // distinct list gets tplIdx 2 and AdheredColors[1] (cyan), and tplIdx 5 wraps back to
@@ -167,10 +167,10 @@ namespace GH_Bridge.Components.Section
                     }
                     pts.Add(SectionGeometryResolver.ToPoint3d(
                         new Point2d(p.X * unitScale, p.Y * unitScale), plane));
-                    // A missing radius or fillet value counts as 0, and both are scaled like the
+                    // A missing radius or chamfer value counts as 0, and both are scaled like the
                     // coordinates.
-                    rs.Add((sp.R?.Resolve(resolver) ?? 0) * unitScale);
-                    fs.Add((sp.F?.Resolve(resolver) ?? 0) * unitScale);
+                    rs.Add((sp.R?.Resolve(lookup) ?? 0) * unitScale);
+                    fs.Add((sp.F?.Resolve(lookup) ?? 0) * unitScale);
                 }
                 // A loop with no points is skipped without a message.
                 if (pts.Count == 0) continue;
