@@ -142,12 +142,12 @@ namespace GH_Bridge.Revit
             // MaxValue makes a failed plane fit count as non-planar.
             double deviation = double.MaxValue;
             if (Plane.FitPlaneToPoints(
-                    (IEnumerable<Point3d>)samples,
-                    out var fitted, out double rms) == PlaneFitResult.Success)
+                    samples,
+                    out var fitted, out double maxDeviation) == PlaneFitResult.Success)
             {
                 plane = fitted;
                 // Unlike the polyline path, the deviation here is already in millimetres.
-                deviation = ToMm(rms);
+                deviation = ToMm(maxDeviation);
             }
 
             bool planar = plane.IsValid && deviation <= PlanarityToleranceMm;
@@ -172,13 +172,13 @@ namespace GH_Bridge.Revit
             if (result == null)
             {
                 // Unlike the polyline path, this pass also runs for closed curves.
-                var ent = ToRevitCurves(
-                    segs, Plane.Unset, tol, out string entErr);
-                if (ent != null)
+                var unprojected = ToRevitCurves(
+                    segs, Plane.Unset, tol, out string unprojectedErr);
+                if (unprojected != null)
                     result = TryCreateFreeForm(
-                        doc, host, barType, ent, ref firstError);
+                        doc, host, barType, unprojected, ref firstError);
                 else if (firstError == null)
-                    firstError = entErr;
+                    firstError = unprojectedErr;
             }
 
             if (result != null)
@@ -244,12 +244,12 @@ namespace GH_Bridge.Revit
             var style = stirrup ? RebarStyle.StirrupTie : RebarStyle.Standard;
             // R = (bend diameter + bar diameter) / 2 - the bend radius of the
             // bar's centreline.
-            double bentDiameter = stirrup
+            double bendDiameter = stirrup
                 ? barType.StirrupTieBendDiameter
                 : barType.StandardHookBendDiameter;
             double d = barType.BarModelDiameter;
             // Example: a bend diameter of 96 mm and a 16 mm bar give R = 56 mm.
-            double r = 0.5 * (bentDiameter + d);
+            double r = 0.5 * (bendDiameter + d);
 
             var body = all.GetRange(firstBody, lastBody - firstBody + 1);
             // The hook segments are dropped: the hook carries the bend.
@@ -484,7 +484,7 @@ namespace GH_Bridge.Revit
             var style = closed ? RebarStyle.StirrupTie : RebarStyle.Standard;
             // The two flags fill CreateFromCurves' use-existing-shape and create-new-shape
             // parameters. The second combination skips matching an existing shape.
-            var combos = new List<(RebarStyle style, bool startExposed, bool endExposed)>
+            var combos = new List<(RebarStyle style, bool useExistingShape, bool createNewShape)>
             {
                 (style, true, true),
                 (style, false, true),
@@ -492,7 +492,7 @@ namespace GH_Bridge.Revit
             if (closed)
                 combos.Add((RebarStyle.Standard, false, true));
 
-            foreach (var (st, start, end) in combos)
+            foreach (var (st, useExistingShape, createNewShape) in combos)
             {
                 // Each attempt has its own subtransaction, so a failed one leaves nothing in the
                 // document.
@@ -506,7 +506,7 @@ namespace GH_Bridge.Revit
                         host, normal, curves,
                         RebarHookOrientation.Left,
                         RebarHookOrientation.Left,
-                        start, end);
+                        useExistingShape, createNewShape);
                     if (rb != null)
                     {
                         tx.Commit();
@@ -589,8 +589,8 @@ namespace GH_Bridge.Revit
 
                 // Pieces that are neither lines nor arcs are approximated within tol, using a 1
                 // degree angle tolerance.
-                var arcsLines = (Rhino.Geometry.Curve)piece.ToArcsAndLines(tol,
-                    RhinoMath.ToRadians(1.0), 0.0, 0.0);
+                var arcsLines = piece.ToArcsAndLines(tol,
+                    RhinoMath.DefaultAngleTolerance, 0.0, 0.0);
                 var fragments = arcsLines?.DuplicateSegments();
                 if (fragments != null && fragments.Length > 0)
                     result.AddRange(fragments.Where(s => s != null && s.GetLength() > tol));
@@ -607,7 +607,7 @@ namespace GH_Bridge.Revit
             List<Rhino.Geometry.Curve> segs, Plane plane, double tol, out string error)
         {
             error = null;
-            var flat = new List<Curve>();
+            var curves = new List<Curve>();
 
             // With Plane.Unset the points pass through unchanged, as pass 2 needs.
             Point3d P(Point3d p) => plane.IsValid ? plane.ClosestPoint(p) : p;
@@ -631,14 +631,14 @@ namespace GH_Bridge.Revit
                 {
                     if (sc.IsLinear(tol))
                     {
-                        flat.Add(Line.CreateBound(
+                        curves.Add(Line.CreateBound(
                             GeometryEncoder.ToXYZ(prevEnd), GeometryEncoder.ToXYZ(e)));
                     }
                     else
                     {
                         // The arc passes through the projected point at half the Rhino segment's
                         // length.
-                        flat.Add(Autodesk.Revit.DB.Arc.Create(
+                        curves.Add(Autodesk.Revit.DB.Arc.Create(
                             GeometryEncoder.ToXYZ(prevEnd), GeometryEncoder.ToXYZ(e),
                             GeometryEncoder.ToXYZ(P(sc.PointAtNormalizedLength(0.5)))));
                     }
@@ -651,7 +651,7 @@ namespace GH_Bridge.Revit
 
                 prevEnd = e;
             }
-            return flat;
+            return curves;
         }
 
         // ----------------------------------------------------------------- core
@@ -707,11 +707,11 @@ namespace GH_Bridge.Revit
             var chord = pts[pts.Count - 1] - pts[0];
             // Two points cannot define a plane, so the fit is skipped for them.
             if (pts.Count != 2 &&
-                Plane.FitPlaneToPoints(pts, out var fitted, out double rms)
+                Plane.FitPlaneToPoints(pts, out var fitted, out double maxDeviation)
                     == PlaneFitResult.Success)
             {
                 plane = fitted;
-                deviation = rms;                        // root mean square, model units
+                deviation = maxDeviation;               // largest distance from the plane, model units
                 normal = fitted.Normal;
                 return true;
             }

@@ -52,13 +52,13 @@ namespace GH_Bridge.Revit.Components
       public bool Stirrup;
     }
 
+    const string SchemaName = "GH_Bridge_RebarSender_v2";
+    const string OwnerField = "Owner";
+    const string KeyField = "Key";
     /// <summary>
     /// FindOwned and GetOrCreateSchema look the schema up by this GUID. If the GUID changes, bars
     /// sent earlier are no longer recognised, and they are never replaced or deleted.
     /// </summary>
-    const string SchemaName = "GH_Bridge_RebarSender_v2";
-    const string OwnerField = "Owner";
-    const string KeyField = "Key";
     static readonly Guid SchemaGuid = new Guid("b7e2c4a1-3f58-4d9b-8a6e-1c0f5e7d2a93");
 
     /// <summary>
@@ -145,7 +145,7 @@ namespace GH_Bridge.Revit.Components
       }
 
       var document = host.Document;
-      var doc = host.Value;
+      var hostElement = host.Value;
 
       var barTypes = new List<RebarBarType>();
       foreach (var barTypeRef in barTypeRefs)
@@ -235,7 +235,7 @@ namespace GH_Bridge.Revit.Components
         // Polyline bars with hooks try Revit hook types first
         if (info.Curve is null && (info.StartHook is not null || info.EndHook is not null))
         {
-          rebar = RebarCurveBuilder.CreateWithHookTypes(document, doc, barType, info.Points,
+          rebar = RebarCurveBuilder.CreateWithHookTypes(document, hostElement, barType, info.Points,
                     info.StartHook?.AngleDeg ?? double.NaN, info.StartHook?.ExtensionDiameters ?? double.NaN,
                     info.EndHook?.AngleDeg ?? double.NaN, info.EndHook?.ExtensionDiameters ?? double.NaN,
                     info.Stirrup,
@@ -255,8 +255,8 @@ namespace GH_Bridge.Revit.Components
         if (rebar is null)
         {
           rebar = info.Curve is not null
-            ? RebarCurveBuilder.CreateFromCurve(document, doc, barType, info.Curve, out failure)
-            : RebarCurveBuilder.CreateFromPolyline(document, doc, barType, info.Points, out failure);
+            ? RebarCurveBuilder.CreateFromCurve(document, hostElement, barType, info.Curve, out failure)
+            : RebarCurveBuilder.CreateFromPolyline(document, hostElement, barType, info.Points, out failure);
         }
 
         if (rebar is null)

@@ -9,7 +9,7 @@ namespace GH_Bridge.Revit.Resources
     static readonly ConcurrentDictionary<string, Bitmap> Cache = new ConcurrentDictionary<string, Bitmap>();
 
     /// <summary>
-    /// Gets an embedded Resource icon by name, e.g. <c>Icons.Get("RebarSender")</c>.
+    /// Gets an embedded Resource icon by name, e.g. <c>Icons.Get("Rebar2Rvt")</c>.
     /// The image is embedded into the assembly and cached, so returning the same
     /// Bitmap instance to several parameters is safe.
     /// </summary>
@@ -20,7 +20,7 @@ namespace GH_Bridge.Revit.Resources
       return Cache.GetOrAdd(name, n =>
       {
         var assembly = Assembly.GetExecutingAssembly();
-        // For example, "RebarSender" becomes GH_Bridge.Revit.Resources.RebarSender.png.
+        // For example, "Rebar2Rvt" becomes GH_Bridge.Revit.Resources.Rebar2Rvt.png.
         var resource = $"{typeof(Icons).Namespace}.{n}.png";
 
         using (var stream = assembly.GetManifestResourceStream(resource))
