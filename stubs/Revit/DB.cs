@@ -398,6 +398,4 @@ namespace Autodesk.Revit.DB
     {
         public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value * unitTypeId.PerFoot;
     }
-
-    public enum MultiplanarOption { IncludeAllMultiplanarCurves }
 }

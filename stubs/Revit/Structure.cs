@@ -7,7 +7,9 @@ namespace Autodesk.Revit.DB.Structure
 
     public enum RebarHookOrientation { Left, Right }
 
-    public enum RebarFreeFormValidationResult { Success, CurvesNotContiguous }
+    public enum RebarFreeFormValidationResult { Success, InvalidLoop }
+
+    public enum MultiplanarOption { IncludeAllMultiplanarCurves }
 
     /// <summary>A bar size: diameters in feet, and the hook types allowed on it.</summary>
     public class RebarBarType : Element
@@ -129,7 +131,7 @@ namespace Autodesk.Revit.DB.Structure
             CheckInputs(doc, barType, host, curves.SelectMany(c => c).ToList());
             if (!curves.All(Contiguous))
             {
-                error = RebarFreeFormValidationResult.CurvesNotContiguous;
+                error = RebarFreeFormValidationResult.InvalidLoop;
                 return null;
             }
             error = RebarFreeFormValidationResult.Success;
