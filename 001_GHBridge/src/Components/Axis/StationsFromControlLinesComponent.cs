@@ -64,7 +64,7 @@ public class StationsFromControlLinesComponent : GH_Component
 
         Curve axisCurve = axisGoo.Value.Geometry;
 
-        var resolved = new List<(double Distance, Vector3d PlaneXAxis, int Index)>();
+        var resolved = new List<(double Distance, Vector3d YAxis, int Index)>();
         for (int i = 0; i < controlLines.Count; i++)
         {
             Curve line = controlLines[i];
@@ -109,7 +109,7 @@ public class StationsFromControlLinesComponent : GH_Component
             Point3d point = axisCurve.PointAt(tAxis);
             // The resolved vector is passed as the plane's X direction, matching the planes built
             // by the other station components.
-            var plane = new Plane(point, r.PlaneXAxis, Vector3d.ZAxis);
+            var plane = new Plane(point, r.YAxis, Vector3d.ZAxis);
             outStations.Add(new AxisStation
             {
                 Station = r.Distance - firstStation, // offset so the first station along the axis = 0
